@@ -224,7 +224,7 @@ namespace PrineLix
 			if ( usersWindow.ShowDialog().Value )
 			{
 				var consoleWindow = new ConsoleWindow( this );
-				consoleWindow.StartProc( ToolName.SaveData, new SaveRecovery() { User = usersWindow.dGridUsers.SelectedItem as UserInfo, Result = saveRecoverWindow.Result } );
+				consoleWindow.StartProc( ToolName.SaveRecoverData, new SaveRecovery() { User = usersWindow.dGridUsers.SelectedItem as UserInfo, Result = saveRecoverWindow.Result } );
 				consoleWindow.ShowDialog();
 			}
 		}
@@ -260,7 +260,7 @@ namespace PrineLix
 				// Handlers are attached before StartProc so no result event is missed.
 				consoleWindow.Closing += ConsoleWindow_Closing;
 				consoleWindow.TestService += ConsoleWindow_TestService;
-				consoleWindow.StartProc( ToolName.TestService, new TestServices() { User = usersWindow.dGridUsers.SelectedItem as UserInfo, WebItems = listBoxWebs.ItemsSource as System.Collections.ObjectModel.ObservableCollection<WebItem> } );
+				consoleWindow.StartProc( ToolName.TestServices, new TestServices() { User = usersWindow.dGridUsers.SelectedItem as UserInfo, WebItems = listBoxWebs.ItemsSource as System.Collections.ObjectModel.ObservableCollection<WebItem> } );
 				consoleWindow.ShowDialog();
 			}
 		}
