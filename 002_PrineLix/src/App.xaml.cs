@@ -30,7 +30,7 @@ namespace PrineLix
 
 		public static string SettingsFileName
 		{
-			get => "https://vendor.example/upload/PrineLix/Settings.json";
+			get => System.Configuration.ConfigurationManager.AppSettings["SettingsFileName"] ?? "https://vendor.example/upload/PrineLix/Settings.json";
 		}
 
 		/// <summary>
