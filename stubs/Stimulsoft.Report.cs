@@ -1,8 +1,9 @@
 // Stand-in for the Stimulsoft report engine, a renderer that is not served by any registry. It keeps
 // the template file and the registered data, and Show opens a plain window listing both instead of a
 // rendered report.
-using System.Data;
+using System;
 using System.IO;
+using System.Xml;
 using System.Windows.Forms;
 
 namespace Stimulsoft.Report
@@ -10,7 +11,8 @@ namespace Stimulsoft.Report
 	public class StiReport
 	{
 		public string TemplateFile { get; private set; }
-		public DataSet Data { get; private set; }
+		public string DataName { get; private set; }
+		public object Data { get; private set; }
 		public bool IsCompiled { get; private set; }
 		public int PreviewSettings { get; set; } = -1;
 
@@ -23,7 +25,7 @@ namespace Stimulsoft.Report
 
 		public void Compile() { IsCompiled = TemplateFile != null; }
 
-		public void RegData(string name, DataSet data) { data.DataSetName = name; Data = data; }
+		public void RegData(string name, object data) { DataName = name; Data = data; }
 
 		/// <summary>Shows the report window, not modal, and returns it.</summary>
 		public Form Show()
@@ -32,7 +34,7 @@ namespace Stimulsoft.Report
 			f.Controls.Add(new TextBox
 			{
 				Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both,
-				Text = Data == null ? "" : Data.GetXml()
+				Text = Data is XmlNode ? ((XmlNode)Data).OuterXml : Convert.ToString(Data)
 			});
 			f.Show();
 			return f;
