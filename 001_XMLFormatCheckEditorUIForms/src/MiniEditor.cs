@@ -187,7 +187,7 @@ namespace XMLFormatCheck.Editor
 		{
 			using (XmlTextWriter xtw = new XmlTextWriter(sPath, Encoding.UTF8))
 			{
-				xtw.Formatting = Formatting.Indented;
+				xtw.Formatting = System.Xml.Formatting.Indented;
 				xdEditor.Save(xtw);
 			}
 		}
