@@ -1,0 +1,316 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using DevExpress.XtraEditors;
+using DevExpress.XtraTreeList;
+using DevExpress.XtraTreeList.Nodes;
+using NUnit.Framework;
+using XMLFormatCheck.Editor;
+using XMLFormatCheck.Editor.UI.Forms;
+
+namespace Tests
+{
+	/// <summary>
+	/// The editor dialog on a copy of the shipped example, under Xvfb. Modal windows are answered
+	/// by steps that a WinForms timer runs one after another.
+	/// </summary>
+	[TestFixture, Apartment(ApartmentState.STA)]
+	public class EditorTests
+	{
+		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+		string dir;
+		MiniEditor ed;
+		MiniEditorUI ui;
+
+		[SetUp]
+		public void Open()
+		{
+			dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			string example = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "001_XMLFormatCheckEditorUIForms", "example");
+			Directory.CreateDirectory(Path.Combine(dir, "Regulations"));
+			foreach (string f in new[] { "editor.xml", "draft.xslt", "report.mrt", Path.Combine("Regulations", "Regulation.xsd") })
+				File.Copy(Path.Combine(example, f), Path.Combine(dir, f));
+			ed = NewEditor();
+		}
+
+		MiniEditor NewEditor()
+		{
+			MiniEditor e = new MiniEditor(Path.Combine(dir, "editor.xml"), Path.Combine(dir, "EditorData"));
+			e.iInfo.sDocCode = "editor";
+			ui = new MiniEditorUI(null);
+			ui.SetParent(e);
+			e.UI = ui;
+			return e;
+		}
+
+		[TearDown]
+		public void Close()
+		{
+			foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
+				f.Dispose();
+		}
+
+		T C<T>(string name) where T : Control { return (T)ui.Controls.Find(name, true).First(); }
+		static object F(object o, string name)
+		{
+			for (Type t = o.GetType(); ; t = t.BaseType)
+				if (t.GetField(name, Any) != null) return t.GetField(name, Any).GetValue(o);
+		}
+		string Value(string code) { return ed.xdEditor.SelectSingleNode("//*[@Code='" + code + "']").InnerText; }
+
+		static Form Top(string typeName)
+		{
+			return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().FullName.Contains(typeName));
+		}
+
+		/// <summary>Clicks from the message loop, so a dialog the click opens does not block the step.</summary>
+		static bool Click(Control c) { c.BeginInvoke((Action)(() => ((Button)c).PerformClick())); return true; }
+		bool Click(string name) { return Click(C<Control>(name)); }
+
+		static Func<bool> OnForm(string typeName, Action<Form> act)
+		{
+			return () => { Form f = Top(typeName); if (f == null) return false; act(f); return true; };
+		}
+		static Func<bool> Answer(DialogResult r) { return OnForm("MessageBoxForm", f => f.DialogResult = r); }
+
+		/// <summary>Types a full path into Mono's file dialog and presses its Open/Save button.</summary>
+		static Func<bool> ChooseFile(string path)
+		{
+			return OnForm("CommonDialog+DialogForm", f =>
+			{
+				FileDialog fd = (FileDialog)F(f, "owner");
+				((ComboBox)F(fd, "fileNameComboBox")).Text = path;
+				typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Any).Invoke(fd, new object[] { null, EventArgs.Empty });
+			});
+		}
+		static Func<bool> NoDialog() { return () => Top("DialogForm") == null && Top("MessageBoxForm") == null; }
+		Func<bool> Shown() { return () => ui.Visible; }
+		Func<bool> Do(Action a) { return () => { a(); return true; }; }
+		Func<bool> CloseUI() { return Do(() => ui.DialogResult = DialogResult.Cancel); }
+
+		/// <summary>Runs body while a timer plays the steps; fails when a step is still waiting after 20 s.</summary>
+		static void Play(Action body, params Func<bool>[] steps)
+		{
+			int i = 0;
+			Exception error = null;
+			DateTime end = DateTime.Now.AddSeconds(20);
+			System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
+			t.Tick += (s, e) =>
+			{
+				if (i >= steps.Length) return;
+				int k = i++;
+				bool done;
+				try { done = steps[k](); }
+				catch (Exception ex) { error = ex; done = false; end = DateTime.MinValue; }
+				if (!done) i = k;
+				if (!done && DateTime.Now > end)
+				{
+					i = steps.Length;
+					error = error ?? new TimeoutException("step " + k + " still waits");
+					foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
+						f.DialogResult = DialogResult.Cancel;
+				}
+			};
+			t.Start();
+			try { body(); }
+			finally { t.Dispose(); }
+			if (error != null) throw new AssertionException(error.ToString());
+			Assert.AreEqual(steps.Length, i, "steps played");
+		}
+
+		bool ShowAuto()
+		{
+			string sError;
+			bool b = ui.ShowUI(true, out sError);
+			Assert.AreEqual("", sError);
+			return b;
+		}
+
+		bool ShowModal(params Func<bool>[] steps)
+		{
+			bool b = false;
+			string sError = null;
+			Play(() => b = ui.ShowUI(false, out sError), steps);
+			Assert.AreEqual("", sError);
+			return b;
+		}
+
+		Func<bool> Fill(string lastName, string number)
+		{
+			return Do(() => { C<TextEdit>("LastName").Text = lastName; C<TextEdit>("Number").Text = number; });
+		}
+
+		[Test]
+		public void FormIsBuiltFromTheEditorXml()
+		{
+			Assert.IsTrue(ShowAuto());
+			TreeList tlForms = C<TreeList>("tlForms");
+			Assert.AreEqual(1, tlForms.Nodes.Count);
+			Assert.AreEqual(1, tlForms.Nodes[0].Nodes.Count, "Plot under Doc");
+			foreach (string code in new[] { "LastName", "BirthDate", "DocType", "Org", "Note", "Scan", "Number" })
+				Assert.IsNotEmpty(ui.Controls.Find(code, true), code);
+		}
+
+		[Test]
+		public void ControlsShowTheRussianLocalizerTexts()
+		{
+			ShowAuto();
+			DateEdit de = C<DateEdit>("BirthDate");
+			CollectionAssert.AreEqual(new[] { "Очистить", "Сегодня" }, de.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(it => it.Text));
+		}
+
+		[Test]
+		public void EmptyRequiredFieldIsRefusedWithItsMessage()
+		{
+			ShowAuto();
+			List<string> errors = new List<string>();
+			Assert.IsFalse(ui.ValidateData(errors));
+			Assert.That(errors, Has.Some.Contains("Укажите фамилию"));
+			Fill("Иванов", "12:34:567:8")();
+			errors.Clear();
+			Assert.IsTrue(ui.ValidateData(errors), string.Join("\n", errors));
+			Assert.AreEqual("Иванов", Value("LastName"));
+		}
+
+		[Test]
+		public void WrongValueKeepsTheDialogOpen()
+		{
+			Assert.IsFalse(ShowModal(Shown(), Fill("Иванов", "12-34"), () => Click("btCreate"),
+				Do(() => Assert.IsTrue(ui.Visible)), CloseUI()));
+		}
+
+		[Test]
+		public void CreateClosesWithOkAndKeepsTheLastCopy()
+		{
+			Assert.IsTrue(ShowModal(Shown(), Fill("Иванов", "12:34:567:8"), () => Click("btCreate")));
+			using (Stream s = ed.GetLastSavedFile(false))
+				StringAssert.Contains("Иванов", new StreamReader(s).ReadToEnd());
+		}
+
+		[Test]
+		public void SavedFileIsRestored()
+		{
+			string saved = Path.Combine(dir, "saved.xml");
+			ShowModal(Shown(), Fill("Петров", "1:2:3:4"), () => Click("btSave"), ChooseFile(saved), NoDialog(),
+				Fill("Сидоров", "1:2:3:4"), () => Click("btRestore"), ChooseFile(saved), NoDialog(),
+				Do(() => Assert.AreEqual("Петров", C<TextEdit>("LastName").Text)), CloseUI());
+			Assert.AreEqual("Петров", Value("LastName"));
+		}
+
+		[Test]
+		public void FileOutsideTheSchemaIsNotRestored()
+		{
+			string wrong = Path.Combine(dir, "wrong.xml");
+			File.WriteAllText(wrong, "<Other/>");
+			string message = null;
+			ShowModal(Shown(), Fill("Петров", "1:2:3:4"), () => Click("btRestore"), ChooseFile(wrong),
+				OnForm("MessageBoxForm", f => { message = f.Text; f.DialogResult = DialogResult.OK; }), CloseUI());
+			Assert.AreEqual("Ошибка при загрузке файла!", message);
+			Assert.AreEqual("Петров", Value("LastName"));
+		}
+
+		[Test]
+		public void RestoreLastAsksAndLoadsTheLastCopy()
+		{
+			ShowModal(Shown(), Fill("Петров", "1:2:3:4"), () => Click("btCreate"));
+			ed = NewEditor();
+			ShowModal(Shown(), () => C<Button>("btRestoreLast").Enabled && Click("btRestoreLast"), Answer(DialogResult.Yes), NoDialog(),
+				Do(() => Assert.AreEqual("Петров", C<TextEdit>("LastName").Text)), CloseUI());
+		}
+
+		[Test]
+		public void DraftShowsTheTransformResult()
+		{
+			string text = null;
+			ShowModal(Shown(), Fill("Иванов", "1:2:3:4"), () => Click("btDraft"),
+				OnForm("DraftForm", f => { text = f.Controls[0].Text; f.Close(); }), NoDialog(), CloseUI());
+			StringAssert.Contains("<Value Code=\"LastName\">Иванов</Value>", text);
+		}
+
+		[Test]
+		public void PrintHandsTheDocumentToTheReport()
+		{
+			string text = null;
+			ShowModal(Shown(), Fill("Иванов", "1:2:3:4"), () => Click("btPrint"),
+				() => { Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "report.mrt"); if (f == null) return false; text = f.Controls[0].Text; f.Close(); return true; },
+				CloseUI());
+			StringAssert.Contains("Иванов", text);
+		}
+
+		[Test]
+		public void FormInTheTreeIsClonedAndDeleted()
+		{
+			ShowAuto();
+			TreeList tlForms = C<TreeList>("tlForms");
+			MethodInfo select = typeof(MiniEditorUI).GetMethod("SelectNode", Any);
+			select.Invoke(ui, new object[] { tlForms.Nodes[0].Nodes[0] });
+			((DevExpress.XtraBars.BarButtonItem)F(ui, "menuFormAdd")).PerformClick();
+			Assert.AreEqual(2, ed.xdEditor.SelectNodes("//Form[@Code='Plot']").Count);
+			Assert.AreEqual(2, tlForms.Nodes[0].Nodes.Count);
+			select.Invoke(ui, new object[] { tlForms.Nodes[0].Nodes[1] });
+			((DevExpress.XtraBars.BarButtonItem)F(ui, "menuFormDelete")).PerformClick();
+			Assert.AreEqual(1, ed.xdEditor.SelectNodes("//Form[@Code='Plot']").Count);
+			Assert.AreEqual(1, tlForms.Nodes[0].Nodes.Count);
+		}
+
+		[Test]
+		public void ListRowsAreAddedEditedSelectedAndRemoved()
+		{
+			ShowAuto();
+			PopupContainerEdit org = C<PopupContainerEdit>("Org");
+			org.ShowPopup();
+			XtraListControl list = org.Properties.PopupControl.Controls.OfType<XtraListControl>().Single();
+			TreeList rows = (TreeList)F(list, "treeList1");
+			Func<string, Button> bt = n => (Button)F(list, n);
+			Assert.AreEqual(2, rows.Nodes.Count);
+
+			rows.FocusedNode = rows.Nodes[0];
+			Assert.IsFalse(bt("sbEdit").Enabled, "fixed row");
+			Assert.IsFalse(bt("sbRemove").Enabled, "fixed row");
+
+			Func<string, string, Func<bool>> fillRow = (name, inn) => OnForm("EditorListEditForm", f =>
+			{
+				f.Controls.Find("OrgName", true).OfType<TextEdit>().Single().Text = name;
+				f.Controls.Find("INN", true).OfType<TextEdit>().Single().Text = inn;
+				Click(f.Controls.Find("btOK", true)[0]);
+			});
+			Play(() => bt("sbAdd").PerformClick(),
+				fillRow("", ""), Do(() => Assert.IsNotNull(Top("EditorListEditForm"), "empty name refused")),
+				fillRow("ООО Лютик", "1234567890"));
+			Assert.AreEqual(3, rows.Nodes.Count);
+			XmlNode added = (XmlNode)rows.FocusedNode.Tag;
+			string id = added.Attributes["id"].Value;
+
+			Play(() => bt("sbEdit").PerformClick(), fillRow("ООО Лютик", "0987654321"));
+			Assert.AreEqual("0987654321", added.SelectSingleNode("*[@Code='INN']").InnerText);
+			var stored = new PrineLix.Clasess.Tools().GetEditorData(Path.Combine(dir, "EditorData"), "editor.json");
+			Assert.AreEqual("0987654321", ((Dictionary<string, Dictionary<string, string>>)stored["D$Orgs"])[id]["INN"]);
+
+			bt("sbSelect").PerformClick();
+			Assert.AreEqual("ООО Лютик", org.EditValue);
+			Assert.AreEqual(1, ed.GetListItemUsageCount("Orgs", id));
+
+			org.ShowPopup();
+			rows.FocusedNode = rows.Nodes[1];
+			Assert.IsTrue(bt("sbRemove").Enabled, "local row");
+			bt("sbRemove").PerformClick();
+			Assert.AreEqual(2, rows.Nodes.Count);
+			Assert.IsNull(ed.xdEditor.SelectSingleNode("//Item[@id='local-1']"));
+		}
+
+		[Test]
+		public void UnknownParamGivesTheChainOfMessages()
+		{
+			XmlNode section = ed.xdEditor.SelectSingleNode("//Form[@Code='Plot']//Section");
+			section.AppendChild(ed.xdEditor.CreateElement("NoSuchParam"));
+			string sError;
+			Assert.IsFalse(ui.ShowUI(true, out sError));
+			Assert.GreaterOrEqual(sError.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length, 2, sError);
+		}
+	}
+}
