@@ -12,6 +12,7 @@ using DevExpress.XtraTreeList.Nodes;
 using NUnit.Framework;
 using XMLFormatCheck.Editor;
 using XMLFormatCheck.Editor.UI.Forms;
+using static Tests.Dialogs;
 
 namespace Tests
 {
@@ -22,7 +23,6 @@ namespace Tests
 	[TestFixture, Apartment(ApartmentState.STA)]
 	public class EditorTests
 	{
-		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 		string dir;
 		MiniEditor ed;
 		MiniEditorUI ui;
@@ -56,72 +56,11 @@ namespace Tests
 		}
 
 		T C<T>(string name) where T : Control { return (T)ui.Controls.Find(name, true).First(); }
-		static object F(object o, string name)
-		{
-			for (Type t = o.GetType(); ; t = t.BaseType)
-				if (t.GetField(name, Any) != null) return t.GetField(name, Any).GetValue(o);
-		}
+		bool Click(string name) { return Dialogs.Click(C<Control>(name)); }
 		string Value(string code) { return ed.xdEditor.SelectSingleNode("//*[@Code='" + code + "']").InnerText; }
-
-		static Form Top(string typeName)
-		{
-			return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().FullName.Contains(typeName));
-		}
-
-		/// <summary>Clicks from the message loop, so a dialog the click opens does not block the step.</summary>
-		static bool Click(Control c) { c.BeginInvoke((Action)(() => ((Button)c).PerformClick())); return true; }
-		bool Click(string name) { return Click(C<Control>(name)); }
-
-		static Func<bool> OnForm(string typeName, Action<Form> act)
-		{
-			return () => { Form f = Top(typeName); if (f == null) return false; act(f); return true; };
-		}
-		static Func<bool> Answer(DialogResult r) { return OnForm("MessageBoxForm", f => f.DialogResult = r); }
-
-		/// <summary>Types a full path into Mono's file dialog and presses its Open/Save button.</summary>
-		static Func<bool> ChooseFile(string path)
-		{
-			return OnForm("CommonDialog+DialogForm", f =>
-			{
-				FileDialog fd = (FileDialog)F(f, "owner");
-				((ComboBox)F(fd, "fileNameComboBox")).Text = path;
-				typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Any).Invoke(fd, new object[] { null, EventArgs.Empty });
-			});
-		}
-		static Func<bool> NoDialog() { return () => Top("DialogForm") == null && Top("MessageBoxForm") == null; }
 		Func<bool> Shown() { return () => ui.Visible; }
 		Func<bool> Do(Action a) { return () => { a(); return true; }; }
 		Func<bool> CloseUI() { return Do(() => ui.DialogResult = DialogResult.Cancel); }
-
-		/// <summary>Runs body while a timer plays the steps; fails when a step is still waiting after 20 s.</summary>
-		static void Play(Action body, params Func<bool>[] steps)
-		{
-			int i = 0;
-			Exception error = null;
-			DateTime end = DateTime.Now.AddSeconds(20);
-			System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
-			t.Tick += (s, e) =>
-			{
-				if (i >= steps.Length) return;
-				int k = i++;
-				bool done;
-				try { done = steps[k](); }
-				catch (Exception ex) { error = ex; done = false; end = DateTime.MinValue; }
-				if (!done) i = k;
-				if (!done && DateTime.Now > end)
-				{
-					i = steps.Length;
-					error = error ?? new TimeoutException("step " + k + " still waits");
-					foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
-						f.DialogResult = DialogResult.Cancel;
-				}
-			};
-			t.Start();
-			try { body(); }
-			finally { t.Dispose(); }
-			if (error != null) throw new AssertionException(error.ToString());
-			Assert.AreEqual(steps.Length, i, "steps played");
-		}
 
 		bool ShowAuto()
 		{
@@ -277,7 +216,7 @@ namespace Tests
 			{
 				f.Controls.Find("OrgName", true).OfType<TextEdit>().Single().Text = name;
 				f.Controls.Find("INN", true).OfType<TextEdit>().Single().Text = inn;
-				Click(f.Controls.Find("btOK", true)[0]);
+				Dialogs.Click(f.Controls.Find("btOK", true)[0]);
 			});
 			Play(() => bt("sbAdd").PerformClick(),
 				fillRow("", ""), Do(() => Assert.IsNotNull(Top("EditorListEditForm"), "empty name refused")),

@@ -172,10 +172,10 @@ namespace PrineLix.Clasess
 
 		public static string GetMemoryText(ulong _memory)
 		{
-			if (_memory / 1073744896ul >= 1)
-				return string.Format("{0} Гб", Math.Round(_memory / 1073744896d, 2));
+			if (_memory / 1073741824ul >= 1)
+				return string.Format("{0} Гб", Math.Round(_memory / 1073741824d, 2));
 			else
-				return string.Format("{0} Мб", _memory / 1048579ul);
+				return string.Format("{0} Мб", _memory / 1048576ul);
 		}
 		public void ReInstall()
 		{
@@ -793,10 +793,10 @@ namespace PrineLix.Clasess
 							switch (l_splitVar[0].ToLower())
 							{
 								case "localappdata":
-									l_path0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), l_splitVar[1]);
+									l_path0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), l_splitVar[1].TrimStart('/', '\\'));
 									break;
 								case "appdata":
-									l_path0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), l_splitVar[1]);
+									l_path0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), l_splitVar[1].TrimStart('/', '\\'));
 									break;
 							}
 						}
@@ -1480,7 +1480,7 @@ namespace PrineLix.Clasess
 				{
 					using (RegistryKey OIDRestOne = OIDSubKey.OpenSubKey(OID))
 					{
-						var value2vb6 = Convert.ToString(OIDRestOne.GetValue(Name, " "));
+						var value2vb6 = Convert.ToString(OIDRestOne.GetValue("Name", " "));
 						var value4 = Convert.ToString(OIDRestOne.GetValue(param, null));
 
 						if (value2vb6 == Name)
