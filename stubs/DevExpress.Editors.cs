@@ -21,6 +21,17 @@ namespace DevExpress.Utils
 	public enum ToolTipType { Default, Standard, SuperTip }
 
 	/// <summary>Hints on a System.Windows.Forms.ToolTip.</summary>
+	/// <summary>A control's hint text and the controller that shows it; either may be set first.</summary>
+	internal sealed class ToolTipBinding
+	{
+		readonly Control owner;
+		string text;
+		ToolTipController controller;
+		public ToolTipBinding(Control owner) { this.owner = owner; }
+		public string Text { get { return text; } set { text = value; controller?.SetToolTip(owner, value); } }
+		public ToolTipController Controller { get { return controller; } set { controller = value; value?.SetToolTip(owner, text); } }
+	}
+
 	public class ToolTipController : Component
 	{
 		readonly ToolTip tip = new ToolTip();
@@ -196,13 +207,12 @@ namespace DevExpress.XtraEditors
 	/// <summary>A TextBox whose EditValue is its text.</summary>
 	public class TextEdit : TextBox
 	{
-		string toolTip;
-		ToolTipController controller;
+		readonly ToolTipBinding tip;
 		public TextEdit() : this(new RepositoryItemTextEdit()) { }
-		internal TextEdit(RepositoryItemTextEdit properties) { Properties = properties; properties.owner = this; }
+		internal TextEdit(RepositoryItemTextEdit properties) { Properties = properties; properties.owner = this; tip = new ToolTipBinding(this); }
 		public RepositoryItemTextEdit Properties { get; }
-		public string ToolTip { get { return toolTip; } set { toolTip = value; controller?.SetToolTip(this, value); } }
-		public ToolTipController ToolTipController { get { return controller; } set { controller = value; value?.SetToolTip(this, toolTip); } }
+		public string ToolTip { get { return tip.Text; } set { tip.Text = value; } }
+		public ToolTipController ToolTipController { get { return tip.Controller; } set { tip.Controller = value; } }
 		public virtual object EditValue { get { return Text; } set { Text = value == null ? "" : value.ToString(); } }
 		public event EventHandler EditValueChanged;
 		protected override void OnTextChanged(EventArgs e)
@@ -287,19 +297,19 @@ namespace DevExpress.XtraEditors
 	/// <summary>A DateTimePicker whose EditValue is a DateTime, or null while unchecked.</summary>
 	public class DateEdit : DateTimePicker
 	{
-		string toolTip;
-		ToolTipController controller;
+		readonly ToolTipBinding tip;
 		bool setting;
 		public DateEdit()
 		{
+			tip = new ToolTipBinding(this);
 			ShowCheckBox = true;
 			Format = DateTimePickerFormat.Short;
 			ContextMenuStrip = new ContextMenuStrip();
 			ContextMenuStrip.Items.Add(Localizer.Active.GetLocalizedString(StringId.DateEditClear), null, (s, e) => EditValue = null);
 			ContextMenuStrip.Items.Add(Localizer.Active.GetLocalizedString(StringId.DateEditToday), null, (s, e) => EditValue = DateTime.Today);
 		}
-		public string ToolTip { get { return toolTip; } set { toolTip = value; controller?.SetToolTip(this, value); } }
-		public ToolTipController ToolTipController { get { return controller; } set { controller = value; value?.SetToolTip(this, toolTip); } }
+		public string ToolTip { get { return tip.Text; } set { tip.Text = value; } }
+		public ToolTipController ToolTipController { get { return tip.Controller; } set { tip.Controller = value; } }
 		public event EventHandler EditValueChanged;
 		public object EditValue
 		{

@@ -134,10 +134,8 @@ namespace XMLFormatCheck.Editor
 							{
 								qTokens.Dequeue();
 								iSections = int.Parse(qTokens.Dequeue());
-								for (int i = 0; i < iSections; i++) AddContour(xeObject, qTokens, int.Parse(qTokens.Dequeue()), bSwitch);
 							}
-							else
-								AddContour(xeObject, qTokens, int.Parse(qTokens.Dequeue()), bSwitch);
+							for (int i = 0; i < iSections; i++) AddContour(xeObject, qTokens, int.Parse(qTokens.Dequeue()), bSwitch);
 							break;
 						case "region":
 							int iPolygons = int.Parse(qTokens.Dequeue());

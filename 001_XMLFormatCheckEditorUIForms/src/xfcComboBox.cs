@@ -10,10 +10,10 @@ namespace XMLFormatCheck.Editor.UI.Forms
     /// </summary>
     internal class xfcComboBox : ComboBox
     {
-        string toolTip;
-        ToolTipController controller;
-        public string ToolTip { get { return toolTip; } set { toolTip = value; if (controller != null) controller.SetToolTip(this, value); } }
-        public ToolTipController ToolTipController { get { return controller; } set { controller = value; if (value != null) value.SetToolTip(this, toolTip); } }
+        readonly ToolTipBinding tip;
+        public xfcComboBox() { tip = new ToolTipBinding(this); }
+        public string ToolTip { get { return tip.Text; } set { tip.Text = value; } }
+        public ToolTipController ToolTipController { get { return tip.Controller; } set { tip.Controller = value; } }
         /// <summary>
         /// DisableTextEditor allows only the listed values.
         /// </summary>

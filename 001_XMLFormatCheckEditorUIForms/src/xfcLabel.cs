@@ -11,11 +11,11 @@ namespace XMLFormatCheck.Editor.UI.Forms
     /// </summary>
     internal class xfcLabel : Label
     {
-        string toolTip;
-        ToolTipController controller;
+        readonly ToolTipBinding tip;
         LabelAutoSizeMode autoSizeMode = LabelAutoSizeMode.Default;
-        public string ToolTip { get { return toolTip; } set { toolTip = value; if (controller != null) controller.SetToolTip(this, value); } }
-        public ToolTipController ToolTipController { get { return controller; } set { controller = value; if (value != null) value.SetToolTip(this, toolTip); } }
+        public xfcLabel() { tip = new ToolTipBinding(this); }
+        public string ToolTip { get { return tip.Text; } set { tip.Text = value; } }
+        public ToolTipController ToolTipController { get { return tip.Controller; } set { tip.Controller = value; } }
         public HorzAlignment HAlignment { get; set; }
         public VertAlignment VAlignment { get; set; }
         public WordWrap WordWrap { get; set; }

@@ -1,8 +1,3 @@
-using System.ComponentModel;
-using System.Windows.Forms;
-using DevExpress.Utils;
-using DevExpress.XtraEditors.Controls;
-
 namespace XMLFormatCheck.Editor.UI.Forms
 {
     /// <summary>
