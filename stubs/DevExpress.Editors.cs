@@ -2,6 +2,7 @@
 // editor dialog calls, each built on the plain Windows Forms control that does the same work.
 // Skins are a no-op, since no Skin*.dll ships; the Localizer supplies the texts the editors show.
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Drawing;
@@ -298,11 +299,12 @@ namespace DevExpress.XtraEditors
 	public class DateEdit : DateTimePicker
 	{
 		readonly ToolTipBinding tip;
-		bool setting;
+		bool setting, wasChecked;
 		public DateEdit()
 		{
 			tip = new ToolTipBinding(this);
 			ShowCheckBox = true;
+			wasChecked = Checked;
 			Format = DateTimePickerFormat.Short;
 			ContextMenuStrip = new ContextMenuStrip();
 			ContextMenuStrip.Items.Add(Localizer.Active.GetLocalizedString(StringId.DateEditClear), null, (s, e) => EditValue = null);
@@ -323,25 +325,52 @@ namespace DevExpress.XtraEditors
 					else Checked = false;
 				}
 				finally { setting = false; }
-				EditValueChanged?.Invoke(this, EventArgs.Empty);
+				RaiseEditValueChanged(EventArgs.Empty);
 			}
 		}
 		public override string Text { get { return Checked ? base.Text : ""; } set { base.Text = value; } }
 		protected override void OnValueChanged(EventArgs e)
 		{
 			base.OnValueChanged(e);
-			if (!setting) EditValueChanged?.Invoke(this, e);
+			if (!setting) RaiseEditValueChanged(e);
+		}
+		/// <summary>Mono's DateTimePicker toggles its check box on a mouse press and, unlike .NET's, raises no ValueChanged.</summary>
+		protected override void OnMouseDown(MouseEventArgs e)
+		{
+			base.OnMouseDown(e);
+			if (Checked != wasChecked) RaiseEditValueChanged(e);
+		}
+		void RaiseEditValueChanged(EventArgs e)
+		{
+			wasChecked = Checked;
+			EditValueChanged?.Invoke(this, e);
 		}
 	}
 
-	/// <summary>A column of radio buttons, one per item.</summary>
-	public class RadioGroup : FlowLayoutPanel
+	/// <summary>A column of radio buttons, one per item; an editor, not a Panel.</summary>
+	public class RadioGroup : Control
 	{
 		int selected = -1;
 		public RadioGroup()
 		{
-			FlowDirection = FlowDirection.TopDown;
 			Properties = new RepositoryItemRadioGroup(this);
+		}
+		public override Size GetPreferredSize(Size proposedSize)
+		{
+			Size size = Size.Empty;
+			foreach (Control c in Controls)
+				size = new Size(Math.Max(size.Width, c.PreferredSize.Width), size.Height + c.PreferredSize.Height);
+			return size + Padding.Size;
+		}
+		protected override void OnLayout(LayoutEventArgs e)
+		{
+			base.OnLayout(e);
+			Point location = new Point(Padding.Left, Padding.Top);
+			foreach (Control c in Controls)
+			{
+				c.Bounds = new Rectangle(location, c.PreferredSize);
+				location.Y += c.Height;
+			}
 		}
 		public RepositoryItemRadioGroup Properties { get; }
 		public event EventHandler SelectedIndexChanged;
@@ -388,20 +417,36 @@ namespace DevExpress.XtraEditors.DXErrorProvider
 {
 	public enum ErrorType { None, Default, Information, Warning, Critical }
 
-	/// <summary>An ErrorProvider; warnings show the system warning icon.</summary>
-	public class DXErrorProvider : ErrorProvider, ISupportInitialize
+	/// <summary>
+	/// Marks the field itself, an error in pink and a warning in yellow, with the message as its
+	/// hint; an empty text clears the mark. Unlike an ErrorProvider under Mono, it adds no control
+	/// to the field's parent.
+	/// </summary>
+	public class DXErrorProvider : Component, ISupportInitialize
 	{
-		readonly ErrorProvider warnings = new ErrorProvider { Icon = SystemIcons.Warning };
-		public DXErrorProvider(IContainer container) : base(container) { }
+		readonly ToolTip tip = new ToolTip();
+		readonly Dictionary<Control, Color> marked = new Dictionary<Control, Color>();
+		public DXErrorProvider(IContainer container) { container.Add(this); }
+		public ContainerControl ContainerControl { get; set; }
+		public void SetError(Control control, string text) { SetError(control, text, ErrorType.Default); }
 		public void SetError(Control control, string text, ErrorType type)
 		{
-			if (type == ErrorType.Warning) warnings.SetError(control, text);
-			else SetError(control, text);
+			Color original;
+			if (marked.TryGetValue(control, out original))
+			{
+				control.BackColor = original;
+				marked.Remove(control);
+				tip.SetToolTip(control, "");
+			}
+			if (string.IsNullOrEmpty(text)) return;
+			marked[control] = control.BackColor;
+			control.BackColor = type == ErrorType.Warning ? Color.LightYellow : Color.MistyRose;
+			tip.SetToolTip(control, text);
 		}
-		public new void SetError(Control control, string text)
+		protected override void Dispose(bool disposing)
 		{
-			base.SetError(control, text);
-			warnings.SetError(control, "");
+			if (disposing) tip.Dispose();
+			base.Dispose(disposing);
 		}
 		void ISupportInitialize.BeginInit() { }
 		void ISupportInitialize.EndInit() { }

@@ -189,8 +189,9 @@ namespace DevExpress.XtraGrid
 		internal readonly DataGridView grid = new DataGridView
 		{
 			Dock = DockStyle.Fill, AutoGenerateColumns = false, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
-			RowHeadersVisible = false, Height = 120
+			RowHeadersVisible = false, Height = GridHeight
 		};
+		const int GridHeight = 120;
 		GridControlNavigator navigator;
 		public GridControl()
 		{
@@ -213,6 +214,12 @@ namespace DevExpress.XtraGrid
 		{
 			get { return navigator != null && navigator.Parent == this; }
 			set { if (value) Controls.Add(EmbeddedNavigator); else if (navigator != null) Controls.Remove(navigator); }
+		}
+
+		/// <summary>The grid's own height and the navigator's: the grid fills what is left of the control.</summary>
+		public override Size GetPreferredSize(Size proposedSize)
+		{
+			return new Size(base.GetPreferredSize(proposedSize).Width, GridHeight + (UseEmbeddedNavigator ? navigator.PreferredSize.Height : 0));
 		}
 
 		protected override void OnHandleCreated(EventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -81,8 +82,15 @@ namespace Tests
 
 		Func<bool> Fill(string lastName, string number)
 		{
-			return Do(() => { C<TextEdit>("LastName").Text = lastName; C<TextEdit>("Number").Text = number; });
+			return Do(() => { C<TextEdit>("LastName").Text = lastName; C<TextEdit>("FullName").Text = lastName; C<TextEdit>("Number").Text = number; });
 		}
+
+		static IEnumerable<Control> All(Control c)
+		{
+			return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k)));
+		}
+
+		T Named<T>(Control c, string text) where T : Control { return All(c).OfType<T>().First(k => k.Text == text); }
 
 		[Test]
 		public void FormIsBuiltFromTheEditorXml()
@@ -91,8 +99,61 @@ namespace Tests
 			TreeList tlForms = C<TreeList>("tlForms");
 			Assert.AreEqual(1, tlForms.Nodes.Count);
 			Assert.AreEqual(1, tlForms.Nodes[0].Nodes.Count, "Plot under Doc");
-			foreach (string code in new[] { "LastName", "BirthDate", "DocType", "Org", "Note", "Scan", "Number" })
+			foreach (string code in new[] { "LastName", "BirthDate", "DocType", "Org", "FullName", "OGRN", "Note", "Scan", "BlockName", "Number" })
 				Assert.IsNotEmpty(ui.Controls.Find(code, true), code);
+		}
+
+		[Test]
+		public void PageGroupsAreCompactAndScrollIntoReach()
+		{
+			Size size = Size.Empty;
+			ShowModal(Shown(), Do(() =>
+			{
+				Control org = C<Control>("Org");
+				TableLayoutPanel section = (TableLayoutPanel)org.Parent;
+				Control label = section.GetControlFromPosition(0, section.GetPositionFromControl(org).Row);
+				Assert.Less(Math.Abs(org.Top - label.Top), org.Height, "field beside its label");
+				size = ui.Size;
+				ui.Height = 250;
+			}), Do(() =>
+			{
+				ScrollableControl page = (ScrollableControl)C<Control>("Applicant").Parent;
+				Control alt = C<Control>("ApplicantKind");
+				Assert.Greater(alt.Bottom, page.ClientSize.Height, "the Alt group lies below the page");
+				Assert.GreaterOrEqual(page.DisplayRectangle.Height, alt.Bottom - page.AutoScrollPosition.Y, "scroll range");
+				ui.Size = size;
+			}), CloseUI());
+		}
+
+		[Test]
+		public void AltSectionIsChosenByItsRadioButton()
+		{
+			ShowModal(Shown(), Do(() =>
+			{
+				Control alt = C<Control>("ApplicantKind");
+				Named<RadioButton>(alt, "Юрлицо").PerformClick();
+				Assert.IsTrue(C<Control>("OGRN").Visible && !C<Control>("FullName").Visible);
+				Assert.IsTrue(Named<RadioButton>(alt, "Физлицо").Visible, "the other choice stays");
+				Named<RadioButton>(alt, "Физлицо").PerformClick();
+				Assert.IsTrue(C<Control>("FullName").Visible && !C<Control>("OGRN").Visible);
+				Assert.AreEqual("true", ed.xdEditor.SelectSingleNode("//Section[@Code='Person']/@Selected").Value);
+			}), CloseUI());
+		}
+
+		[Test]
+		public void MultiBlocksAreRepeatedAndDeleted()
+		{
+			Func<string[]> captions = () => All(C<Control>("Blocks")).OfType<Label>().Select(l => l.Text).Where(t => t.Contains("#")).ToArray();
+			ShowModal(Shown(), Do(() =>
+			{
+				C<TabControl>("Doc_1").SelectedIndex = 1;
+				C<TextEdit>("BlockName").Text = "Первый";
+				Named<Button>(C<Control>("Blocks"), "Повторить").PerformClick();
+				CollectionAssert.AreEquivalent(new[] { "Блоки # 1", "Блоки # 2" }, captions());
+				Named<Button>(C<Control>("Blocks"), "Удалить").PerformClick();
+				CollectionAssert.AreEqual(new[] { "Блоки # 1" }, captions());
+			}), CloseUI());
+			Assert.AreEqual(1, ed.xdEditor.SelectNodes("//Multi[@Code='Blocks']/Section").Count);
 		}
 
 		[Test]
@@ -107,12 +168,20 @@ namespace Tests
 		public void EmptyRequiredFieldIsRefusedWithItsMessage()
 		{
 			ShowAuto();
+			TextEdit lastName = C<TextEdit>("LastName");
+			Color plain = lastName.BackColor;
+			int cells = lastName.Parent.Controls.Count;
 			List<string> errors = new List<string>();
 			Assert.IsFalse(ui.ValidateData(errors));
+			Assert.IsFalse(ui.ValidateData(errors));
 			Assert.That(errors, Has.Some.Contains("Укажите фамилию"));
+			Assert.That(errors, Has.Some.Contains("Укажите ФИО").And.None.Contains("ОГРН"), "only the chosen Alt section");
+			Assert.AreNotEqual(plain, lastName.BackColor, "field marked");
+			Assert.AreEqual(cells, lastName.Parent.Controls.Count, "no control added beside the field");
 			Fill("Иванов", "12:34:567:8")();
 			errors.Clear();
 			Assert.IsTrue(ui.ValidateData(errors), string.Join("\n", errors));
+			Assert.AreEqual(plain, lastName.BackColor, "mark cleared");
 			Assert.AreEqual("Иванов", Value("LastName"));
 		}
 
@@ -126,7 +195,11 @@ namespace Tests
 		[Test]
 		public void CreateClosesWithOkAndKeepsTheLastCopy()
 		{
-			Assert.IsTrue(ShowModal(Shown(), Fill("Иванов", "12:34:567:8"), () => Click("btCreate")));
+			DateEdit birthDate = null;
+			Func<bool> tick = Do(() => typeof(Control).GetMethod("OnMouseDown", Any).Invoke(birthDate = C<DateEdit>("BirthDate"),
+				new object[] { new MouseEventArgs(MouseButtons.Left, 1, 8, birthDate.Height / 2, 0) }));
+			Assert.IsTrue(ShowModal(Shown(), Fill("Иванов", "12:34:567:8"), tick, () => Click("btCreate")));
+			Assert.AreEqual(birthDate.Value.ToString("dd.MM.yyyy"), Value("BirthDate"), "ticked date");
 			using (Stream s = ed.GetLastSavedFile(false))
 				StringAssert.Contains("Иванов", new StreamReader(s).ReadToEnd());
 		}
