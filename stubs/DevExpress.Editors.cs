@@ -21,7 +21,6 @@ namespace DevExpress.Utils
 	public enum EditorShowMode { Default, MouseDown, MouseUp, Click, MouseDownFocused }
 	public enum ToolTipType { Default, Standard, SuperTip }
 
-	/// <summary>Hints on a System.Windows.Forms.ToolTip.</summary>
 	/// <summary>A control's hint text and the controller that shows it; either may be set first.</summary>
 	internal sealed class ToolTipBinding
 	{
@@ -33,6 +32,7 @@ namespace DevExpress.Utils
 		public ToolTipController Controller { get { return controller; } set { controller = value; value?.SetToolTip(owner, text); } }
 	}
 
+	/// <summary>Hints on a System.Windows.Forms.ToolTip.</summary>
 	public class ToolTipController : Component
 	{
 		readonly ToolTip tip = new ToolTip();
@@ -359,7 +359,10 @@ namespace DevExpress.XtraEditors
 		{
 			Size size = Size.Empty;
 			foreach (Control c in Controls)
-				size = new Size(Math.Max(size.Width, c.PreferredSize.Width), size.Height + c.PreferredSize.Height);
+			{
+				Size preferred = c.PreferredSize;
+				size = new Size(Math.Max(size.Width, preferred.Width), size.Height + preferred.Height);
+			}
 			return size + Padding.Size;
 		}
 		protected override void OnLayout(LayoutEventArgs e)

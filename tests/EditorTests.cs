@@ -196,8 +196,12 @@ namespace Tests
 		public void CreateClosesWithOkAndKeepsTheLastCopy()
 		{
 			DateEdit birthDate = null;
-			Func<bool> tick = Do(() => typeof(Control).GetMethod("OnMouseDown", Any).Invoke(birthDate = C<DateEdit>("BirthDate"),
-				new object[] { new MouseEventArgs(MouseButtons.Left, 1, 8, birthDate.Height / 2, 0) }));
+			Func<bool> tick = Do(() =>
+			{
+				birthDate = C<DateEdit>("BirthDate");
+				MouseEventArgs onCheckBox = new MouseEventArgs(MouseButtons.Left, 1, 8, birthDate.Height / 2, 0);
+				typeof(Control).GetMethod("OnMouseDown", Any).Invoke(birthDate, new object[] { onCheckBox });
+			});
 			Assert.IsTrue(ShowModal(Shown(), Fill("Иванов", "12:34:567:8"), tick, () => Click("btCreate")));
 			Assert.AreEqual(birthDate.Value.ToString("dd.MM.yyyy"), Value("BirthDate"), "ticked date");
 			using (Stream s = ed.GetLastSavedFile(false))
