@@ -116,6 +116,7 @@ namespace DevExpress.XtraTreeList.Nodes
 		}
 		public void Remove(TreeListNode node)
 		{
+			if (!inner.Contains(node.inner)) return;
 			node.inner.Remove();
 			owner.Selection.Remove(node);
 			owner.CheckFocus();

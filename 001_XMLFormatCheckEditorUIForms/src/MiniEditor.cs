@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Schema;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace XMLFormatCheck.Editor
 {
@@ -45,7 +46,7 @@ namespace XMLFormatCheck.Editor
 	public class EditorInfo
 	{
 		public const string EditorDataName = "editor.json";
-		static readonly JsonSerializerSettings jss = new JsonSerializerSettings() { Formatting = Newtonsoft.Json.Formatting.Indented, TypeNameHandling = TypeNameHandling.All };
+		static readonly JsonSerializerSettings jss = new JsonSerializerSettings() { Formatting = Newtonsoft.Json.Formatting.Indented, TypeNameHandling = TypeNameHandling.All, SerializationBinder = new EditorDataBinder() };
 
 		public string sID = Guid.NewGuid().ToString();
 		public string sRegCode = "";
@@ -66,6 +67,21 @@ namespace XMLFormatCheck.Editor
 		{
 			Directory.CreateDirectory(sEditorDataPath);
 			File.WriteAllText(Path.Combine(sEditorDataPath, EditorDataName), JsonConvert.SerializeObject(dEditorData, jss));
+		}
+	}
+
+	/// <summary>
+	/// Lets editor.json name only the types editor data holds, so a file from elsewhere creates no other type.
+	/// </summary>
+	sealed class EditorDataBinder : DefaultSerializationBinder
+	{
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			Type type = base.BindToType(assemblyName, typeName);
+			if (type == typeof(Dictionary<string, object>) || type == typeof(Dictionary<string, Dictionary<string, string>>)
+				|| type == typeof(Dictionary<string, string>) || type == typeof(List<string>))
+				return type;
+			throw new JsonSerializationException("Недопустимый тип в данных редактора: " + typeName);
 		}
 	}
 

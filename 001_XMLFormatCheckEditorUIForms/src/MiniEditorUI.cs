@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;			 
@@ -139,9 +140,9 @@ namespace XMLFormatCheck.Editor.UI.Forms
 		/// </summary>
 		private bool bInLoad;
 		/// <summary>
-		/// True only inside tlRadio_SelectedIndexChanged. Checkbox changes caused by re-evaluating
-		/// conditions are then not stored as the user's choice in SetSelected or
-		/// DefaultConditionTrue.
+		/// True inside tlRadio_SelectedIndexChanged and while FillGroup sets a ConditionalOptional
+		/// group's starting state. Checkbox changes caused by evaluating conditions are then not
+		/// stored as the user's choice in SetSelected or DefaultConditionTrue.
 		/// </summary>
 		private bool bAutoSelected;
 
@@ -406,9 +407,12 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 }
 
                 // Old tree nodes, link combos and form controls are dropped before rebuilding, so
-                // nothing from the previous document stays visible or linked.
+                // nothing from the previous document stays visible or linked; the controls are
+                // disposed.
                 tlForms.Nodes.Clear();
                 m_lLinksList.Clear();
+                foreach (Control c in splitContainerControl1.Panel2.Controls.Cast<Control>().ToList())
+                    c.Dispose();
                 splitContainerControl1.Panel2.Controls.Clear();
 
                 XmlNode xnForms = parentEditor.xdEditor.SelectSingleNode("MiniEditor/Forms");
@@ -972,6 +976,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 // attribute is absent, it stays unchecked. Selected is written here too.
                 cbEnabled.Enabled = Core.Utils.CheckBooleanFunction(parentEditor.xdEditor, parentEditor.GetAttr(xnGroup, "Condition"));
                 cbEnabled.Visible = cbEnabled.Enabled;
+                bAutoSelected = true;
                 if (cbEnabled.Enabled && xnGroup.Attributes["DefaultConditionTrue"] != null)
                 {
                     cbEnabled.Checked = string.Compare(parentEditor.GetAttr(xnGroup, "DefaultConditionTrue"), "True", true) == 0;
@@ -980,6 +985,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 {
                     cbEnabled.Checked = string.Compare(parentEditor.GetAttr(xnGroup, "DefaultConditionFalse"), "True", true) == 0;
                 }
+                bAutoSelected = false;
                 xnGroup.Attributes["Selected"].Value = cbEnabled.Checked ? "true" : "false";
                 tlGroup.Controls[1].Enabled = cbEnabled.Checked;
             }
@@ -1049,6 +1055,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
                     // number and inserted right after the original in the document.
                     XmlNode xnSection = xn.SelectSingleNode(string.Format("Section[@SetNumber='{0}']", dt.Rows[iRow]["gcSetNumber"]));
                     XmlNode xnNewSection = xnSection.Clone();
+                    Utils.ClearIDs(xnNewSection);
                     xnNewSection.Attributes["SetNumber"].Value = dtrNewRow["gcSetNumber"].ToString();
                     xnSection.ParentNode.InsertAfter(xnNewSection, xnSection);
 
@@ -4126,7 +4133,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 DeleteForm(xnSubForm);
             }
             TreeListNode tln = tlForms.FindNodeByFieldValue("tlcID", FullCode);
-            tlForms.Nodes.Remove(tln);
+            (tln.ParentNode != null ? tln.ParentNode.Nodes : tlForms.Nodes).Remove(tln);
             splitContainerControl1.Panel2.Controls.RemoveByKey(FullCode);
             xnForm.ParentNode.RemoveChild(xnForm);
         }
@@ -4181,6 +4188,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
             bInLoad = true;
             DeleteForm(xnForm);
             bInLoad = false;
+            DataChanged = true;
 
             RecalcNumbers();
             UpdateLinks(false);

@@ -60,13 +60,15 @@ namespace XMLFormatCheck.Editor.UI.Forms
 
         /// <summary>
         /// The tooltip controller was created with the components container, so disposing
-        /// components also disposes it.
+        /// components also disposes it; the two fonts made in the constructor go with it.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
             {
                 components.Dispose();
+                fBold.Dispose();
+                fItalic.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -250,7 +252,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
 
                 if (xnList2 != null)
                 {
-                    s = xnList2.SelectSingleNode("*[@Code='" + sKeyCode + "']").InnerText;
+                    s = xnList2.SelectSingleNode("*[@Code='" + sKeyCode + "']")?.InnerText ?? "";
                 }
             }
 
@@ -469,6 +471,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
 
             if (s == sItemID)
             {
+                xnControl.InnerXml = "";
                 pceCombo.EditValue = "";
             }
             string sMark = "D$" + parentForms.parentEditor.GetAttr(xnControl, "ListName");

@@ -17,18 +17,17 @@ namespace PrineLix
 	{
 		public MainWindow()
 		{
-			// Must be subscribed before InitializeComponent, so that resolving
-			// "PrineLix.resources" while the XAML loads is already answered from the embedded
-			// stream.
+			// Must be subscribed before InitializeComponent, so that resolving the form library
+			// "XMLFormatCheck.Editor.UI.Forms" is answered from the embedded stream from the start.
 			AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 			InitializeComponent();
 		}
 
 		Assembly CurrentDomain_AssemblyResolve( object sender, ResolveEventArgs args )
 		{
-			// Compares only the simple name, so "PrineLix.resources, Culture=..." still matches.
+			// Compares only the simple name, so "XMLFormatCheck.Editor.UI.Forms, Version=..." still matches.
 			var assemblyName = new AssemblyName( args.Name ).Name;
-			if ( assemblyName == "PrineLix.resources" )
+			if ( assemblyName == "XMLFormatCheck.Editor.UI.Forms" )
 			{
 				using ( var stream = GetType().Assembly.GetManifestResourceStream( "PrineLix.XMLFormatCheck.Editor.UI.Forms.dll" ) )
 				{

@@ -76,7 +76,7 @@ namespace PrineLix.Clasess
                         string exeName = asmCurrent.GetName().Name;
                         if (exeName == "PlanEditor")
                             exeName = "TGeo";
-                        var m = Regex.Match(sDir, @"^" + asmCurrent.GetName().Name + @"\.(.+)\.(\d+\.\d+\.\d+\.\d+)$");
+                        var m = Regex.Match(sDir, @"^" + exeName + @"\.(.+)\.(\d+\.\d+\.\d+\.\d+)$");
                         if (m.Success)
                             sVersion += string.Format(" (pv. {0} {1})", m.Groups[2].Value, m.Groups[1].Value);
                     }
@@ -94,61 +94,62 @@ namespace PrineLix.Clasess
                     {
                         // Each registry section has its own empty catch, so a missing key or
                         // denied access only skips that part of the report.
-                        using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+                        using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, ""))
+                        using (RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
                             foreach (string versionKeyName in ndpKey.GetSubKeyNames())
                                 if (versionKeyName.StartsWith("v"))
-                                {
-                                    RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
-                                    string name = (string)versionKey.GetValue("Version", "");
-                                    string sp = versionKey.GetValue("SP", "").ToString();
-                                    string install = versionKey.GetValue("Install", "").ToString();
-                                    if (install == "")
-                                        AddToLog(LogLevel.Info, ".Net Framework " + versionKeyName + "  " + name);
-                                    else if (sp != "" && install == "1")
-                                        AddToLog(LogLevel.Info, ".Net Framework " + versionKeyName + "  " + name + "  SP" + sp);
-
-                                    // A version key that has its own Version value is fully
-                                    // described here. Keys without one, such as v4, keep their
-                                    // details in subkeys, for example Client and Full.
-                                    if (name != "")
-                                        continue;
-                                    foreach (string subKeyName in versionKey.GetSubKeyNames())
+                                    using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))
                                     {
-                                        RegistryKey subKey = versionKey.OpenSubKey(subKeyName);
-                                        name = (string)subKey.GetValue("Version", "");
-                                        if (name != "")
-                                            sp = subKey.GetValue("SP", "").ToString();
-                                        install = subKey.GetValue("Install", "").ToString();
-                                        string release = subKey.GetValue("Release", "").ToString();
-                                        int iRelease;
-                                        // The Release DWORD is mapped to a product version by
-                                        // thresholds, highest first. The first bound the value
-                                        // reaches wins, so new entries must keep the descending
-                                        // order.
-                                        if (!string.IsNullOrEmpty(release) && int.TryParse(release, out iRelease))
-                                        {
-                                            name = name + " (release " + release + ": ";
-                                            if (iRelease >= 528040) name += "4.8 or later)";
-                                            else if (iRelease >= 461808) name += "4.7.2)";
-                                            else if (iRelease >= 461308) name += "4.7.1)";
-                                            else if (iRelease >= 460798) name += "4.7)";
-                                            else if (iRelease >= 394802) name += "4.6.2)";
-                                            else if (iRelease >= 394254) name += "4.6.1)";
-                                            else if (iRelease >= 393295) name += "4.6)";
-                                            else if (iRelease >= 379893) name += "4.5.2)";
-                                            else if (iRelease >= 378675) name += "4.5.1)";
-                                            else if (iRelease >= 378389) name += "4.5)";
-                                            else name += "No 4.5 or later version detected)";
-                                        }
-
+                                        string name = (string)versionKey.GetValue("Version", "");
+                                        string sp = versionKey.GetValue("SP", "").ToString();
+                                        string install = versionKey.GetValue("Install", "").ToString();
                                         if (install == "")
                                             AddToLog(LogLevel.Info, ".Net Framework " + versionKeyName + "  " + name);
                                         else if (sp != "" && install == "1")
-                                            AddToLog(LogLevel.Info, "  " + subKeyName + "  " + name + "  SP" + sp);
-                                        else if (install == "1")
-                                            AddToLog(LogLevel.Info, "  " + subKeyName + "  " + name);
+                                            AddToLog(LogLevel.Info, ".Net Framework " + versionKeyName + "  " + name + "  SP" + sp);
+
+                                        // A version key that has its own Version value is fully
+                                        // described here. Keys without one, such as v4, keep their
+                                        // details in subkeys, for example Client and Full.
+                                        if (name != "")
+                                            continue;
+                                        foreach (string subKeyName in versionKey.GetSubKeyNames())
+                                            using (RegistryKey subKey = versionKey.OpenSubKey(subKeyName))
+                                            {
+                                                name = (string)subKey.GetValue("Version", "");
+                                                if (name != "")
+                                                    sp = subKey.GetValue("SP", "").ToString();
+                                                install = subKey.GetValue("Install", "").ToString();
+                                                string release = subKey.GetValue("Release", "").ToString();
+                                                int iRelease;
+                                                // The Release DWORD is mapped to a product version by
+                                                // thresholds, highest first. The first bound the value
+                                                // reaches wins, so new entries must keep the descending
+                                                // order.
+                                                if (!string.IsNullOrEmpty(release) && int.TryParse(release, out iRelease))
+                                                {
+                                                    name = name + " (release " + release + ": ";
+                                                    if (iRelease >= 528040) name += "4.8 or later)";
+                                                    else if (iRelease >= 461808) name += "4.7.2)";
+                                                    else if (iRelease >= 461308) name += "4.7.1)";
+                                                    else if (iRelease >= 460798) name += "4.7)";
+                                                    else if (iRelease >= 394802) name += "4.6.2)";
+                                                    else if (iRelease >= 394254) name += "4.6.1)";
+                                                    else if (iRelease >= 393295) name += "4.6)";
+                                                    else if (iRelease >= 379893) name += "4.5.2)";
+                                                    else if (iRelease >= 378675) name += "4.5.1)";
+                                                    else if (iRelease >= 378389) name += "4.5)";
+                                                    else name += "No 4.5 or later version detected)";
+                                                }
+
+                                                if (install == "")
+                                                    AddToLog(LogLevel.Info, ".Net Framework " + versionKeyName + "  " + name);
+                                                else if (sp != "" && install == "1")
+                                                    AddToLog(LogLevel.Info, "  " + subKeyName + "  " + name + "  SP" + sp);
+                                                else if (install == "1")
+                                                    AddToLog(LogLevel.Info, "  " + subKeyName + "  " + name);
+                                            }
                                     }
-                                }
                     }
                     catch { }
                     try
@@ -223,10 +224,9 @@ namespace PrineLix.Clasess
             AddToLog(LogLevel.Info, softwareName + " завершен");
             if (disposing)
             {
-                // The FileStream is closed before the StreamWriter that wraps it. This is harmless
-                // because AutoFlush leaves nothing buffered.
-                fLog?.Close();
+                // The StreamWriter flushes into its FileStream as it closes, so it is closed first.
                 swLog?.Close();
+                fLog?.Close();
                 mx.Close();
             }
             if (Logger.Current == this)
@@ -305,7 +305,7 @@ namespace PrineLix.Clasess
             }
 
             // An AggregateException's inner exceptions are logged here. Its InnerException is the
-            // first of them, so that one is logged again below.
+            // first of them, so it is not logged again below.
             AggregateException agrEx = ex as AggregateException;
             if (agrEx != null)
                 foreach (Exception innerEx in agrEx.InnerExceptions)
@@ -314,17 +314,13 @@ namespace PrineLix.Clasess
                     AddToLog(level, innerEx);
                     AddToLog(level, "===  Inner exception end ===", true, false);
                 }
-
-            // This walks the InnerException chain. Each AddToLog(level, ex.InnerException) call
-            // recurses and prints that exception's own inner chain again, so deeper exceptions
-            // appear more than once.
-            if (ex.InnerException != null)
-                do
-                {
-                    AddToLog(level, "===  Inner exception ===", true, false);
-                    AddToLog(level, ex.InnerException);
-                }
-                while ((ex = ex.InnerException).InnerException != null);
+            // Otherwise the inner exception's own call logs the rest of the chain, so each
+            // exception appears once.
+            else if (ex.InnerException != null)
+            {
+                AddToLog(level, "===  Inner exception ===", true, false);
+                AddToLog(level, ex.InnerException);
+            }
             AddToLog(level, "===  Exception end ===", true, true);
         }
 

@@ -317,8 +317,8 @@ namespace PrineLix.Clasess
 					var locPath = Path.Combine(MetaData.DownLoadDir, shortN);
 
 					client2.Credentials = CredentialCache.DefaultCredentials;
-					client2.Proxy.Credentials = CredentialCache.DefaultCredentials;
 					client2.Proxy = WebRequest.GetSystemWebProxy();
+					client2.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
 					client2.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClient2_DownloadProgressChanged);
 					client2.DownloadFile(newS, locPath);
@@ -649,8 +649,8 @@ namespace PrineLix.Clasess
 			string puti = GetDataProgramm("ObnoNia-Экспресс", true);
 			string puti_CS = GetDataProgramm("ObnoNia-Экспресс", false);
 
-			var l_newDir = Directory.GetDirectories(puti, "*.rosreestr.ru").ToList();
-			var l_oldDir = Directory.GetDirectories(puti_CS, "*.rosreestr.ru");
+			var l_newDir = Directory.Exists(puti) ? Directory.GetDirectories(puti, "*.rosreestr.ru").ToList() : new List<string>();
+			var l_oldDir = Directory.Exists(puti_CS) ? Directory.GetDirectories(puti_CS, "*.rosreestr.ru") : new string[0];
 			foreach (var l_uDir in l_oldDir)
 				if (!l_newDir.Any(a => a.EndsWith(Path.GetFileName(l_uDir)))) l_newDir.Add(l_uDir);
 
@@ -870,7 +870,7 @@ namespace PrineLix.Clasess
 		}
 		public bool CheckProcessesByName()
 		{
-			return CheckProcessesByName("TExpress") & CheckProcessesByName("PlanEditor");
+			return CheckProcessesByName("TExpress") || CheckProcessesByName("PlanEditor");
 		}
 		private bool CheckProcessesByName(string _processName)
 		{
@@ -906,11 +906,11 @@ namespace PrineLix.Clasess
 				var l_answer = false;
 				CurrentDispatcher.Invoke(new Action(() =>
 				{
-					l_answer = MessageBox.Show("Продолжить?", "Внимание", MessageBoxButton.OK, MessageBoxImage.Question) == MessageBoxResult.OK;
+					l_answer = MessageBox.Show("Продолжить?", "Внимание", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK;
 				}));
 
 				if (l_answer) answer = CheckProcessesByName(_processName);
-				else answer = false;
+				else answer = true;
 			}
 
 			return answer;
@@ -1098,9 +1098,10 @@ namespace PrineLix.Clasess
 					Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog() { FileName = _value.User.Id, DefaultExt = ".zip", CheckFileExists = true, Filter = "Архив (.zip)|*.zip" };
 					if (dialog.ShowDialog().Value)
 					{
-						ExtractToDirectory(dialog.FileName, _value.User.DataPath);
-
-						MessageTextUpdate("Восстановление успешно завершено.");
+						if (ExtractToDirectory(dialog.FileName, _value.User.DataPath))
+							MessageTextUpdate("Восстановление успешно завершено.");
+						else
+							MessageTextUpdate("Восстановление не выполнено.", MessageLevel.Error);
 					}
 					else
 						MessageTextUpdate("Восстановление отменено пользователем.");
@@ -1141,7 +1142,7 @@ namespace PrineLix.Clasess
 				}
 			}
 		}
-		private void ExtractToDirectory(string _zipPath, string _folderPath)
+		private bool ExtractToDirectory(string _zipPath, string _folderPath)
 		{
 			try
 			{
@@ -1149,9 +1150,12 @@ namespace PrineLix.Clasess
 
 				using (ZipArchive archive = ZipFile.Open(_zipPath, ZipArchiveMode.Read))
 				{
+					var l_root = Path.GetFullPath(_folderPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 					foreach (var file in archive.Entries)
 					{
 						var l_dest = Path.GetFullPath(Path.Combine(_folderPath, file.FullName));
+						if (!l_dest.StartsWith(l_root, StringComparison.OrdinalIgnoreCase))
+							throw new IOException("Файл вне каталога распаковки: " + file.FullName);
 
 						var dpath = Path.GetDirectoryName(l_dest);
 						if (!Directory.Exists(dpath))
@@ -1173,10 +1177,12 @@ namespace PrineLix.Clasess
 				}
 
 				MessageTextUpdate("Копирование завершено");
+				return true;
 			}
 			catch (Exception ex)
 			{
 				Logger.Current?.AddToLog(LogLevel.Error, ex);
+				return false;
 			}
 		}
 
@@ -1426,9 +1432,9 @@ namespace PrineLix.Clasess
 								using (RegistryKey InternetSettings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
 								{
 									if (Environment.OSVersion.Version.Major > 5)
-										InternetSettings.SetValue("SecureProtocols", 2728);
+										InternetSettings.SetValue("SecureProtocols", 2688);
 									else
-										InternetSettings.SetValue("SecureProtocols", 168);
+										InternetSettings.SetValue("SecureProtocols", 128);
 								}
 							}
 						}
@@ -1573,6 +1579,6 @@ namespace PrineLix.Clasess
 			return l_repeat == MessageBoxResult.Yes;
 		}
 
-		readonly JsonSerializerSettings jss = new JsonSerializerSettings() { Formatting = Newtonsoft.Json.Formatting.Indented, TypeNameHandling = TypeNameHandling.All };
+		readonly JsonSerializerSettings jss = new JsonSerializerSettings() { Formatting = Newtonsoft.Json.Formatting.Indented, TypeNameHandling = TypeNameHandling.All, SerializationBinder = new EditorDataBinder() };
 	}
 }

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Management;
 using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace PrineLix.Clasess
 {
@@ -84,6 +87,21 @@ namespace PrineLix.Clasess
 				l_info.buildNumber = System.Environment.OSVersion.Version.Build.ToString();
 			}
 			return l_info;
+		}
+	}
+
+	/// <summary>
+	/// Lets editor.json name only the types editor data holds, so a file from elsewhere creates no other type.
+	/// </summary>
+	sealed class EditorDataBinder : DefaultSerializationBinder
+	{
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			Type type = base.BindToType(assemblyName, typeName);
+			if (type == typeof(Dictionary<string, object>) || type == typeof(Dictionary<string, Dictionary<string, string>>)
+				|| type == typeof(Dictionary<string, string>) || type == typeof(List<string>))
+				return type;
+			throw new JsonSerializationException("Недопустимый тип в данных редактора: " + typeName);
 		}
 	}
 }
