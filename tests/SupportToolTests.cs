@@ -25,6 +25,9 @@ namespace Tests
 		/// <summary>Self-signed, subject "CN=user1.rosreestr.ru, SN=Иванов, G=Иван Иванович, O=Org".</summary>
 		const string CertBase64 = "MIICqjCCAhOgAwIBAgIUXqXjBNWpLzmpB7Xu1HczIoJKeEwwDQYJKoZIhvcNAQELBQAwZjEMMAoGA1UECgwDT3JnMSIwIAYDVQQqDBnQmNCy0LDQvSDQmNCy0LDQvdC+0LLQuNGHMRUwEwYDVQQEDAzQmNCy0LDQvdC+0LIxGzAZBgNVBAMMEnVzZXIxLnJvc3JlZXN0ci5ydTAgFw0yNjEyMjUxNDIyMThaGA8yMTI2MTIwMTE0MjIxOFowZjEMMAoGA1UECgwDT3JnMSIwIAYDVQQqDBnQmNCy0LDQvSDQmNCy0LDQvdC+0LLQuNGHMRUwEwYDVQQEDAzQmNCy0LDQvdC+0LIxGzAZBgNVBAMMEnVzZXIxLnJvc3JlZXN0ci5ydTCBnzANBgkqhkiG9w0BAQEFAAOBjQAwgYkCgYEAlzaOx54Zrfvf0EVihSIJ17Y4T5plnTmbdYjutJhGj3M9Pozt2GydCvs3oyRVDBgo9EBFKxJHjUff1VxObEU0unKdIK4ZKMIOJ3+XznrQaVfiT7fMqA8zw5MSq2Fxgo6hg5hjQ2fvnbB7nJQkLpDbBlJ/yZbID78oF9glHAQDJ7kCAwEAAaNTMFEwHQYDVR0OBBYEFInXQgQvRvP3eenTpWOAGDsHcKiXMB8GA1UdIwQYMBaAFInXQgQvRvP3eenTpWOAGDsHcKiXMA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADgYEAVq7dnF78nXeD2Qu9I6nfh5wvFWjBoTkM4tt4rWC5pHjAbex7tnzzGBEhueqJP30fBlzHsBxNkuoyJ9IbvPqERq6AO8KLwSFMTjyAyyTFMZtxiNaMvZ9YtiRS61LkQBxpZvV6H/+44+q6m7AFb96JhdXQrHMFVtZa3d+5uqgsVck=";
 		const string UserId = "user1.rosreestr.ru";
+		/// <summary>Editor data whose value names a type that editor data does not hold.</summary>
+		internal const string ForeignTypeJson = "{ \"$type\": \"System.Collections.Generic.Dictionary`2[[System.String, mscorlib],[System.Object, mscorlib]], mscorlib\", "
+			+ "\"A\": { \"$type\": \"System.Collections.Generic.List`1[[System.Int32, mscorlib]], mscorlib\", \"$values\": [ 1 ] } }";
 		static string root;
 		string express;
 		Tools tools;
@@ -149,6 +152,18 @@ namespace Tests
 			Directory.CreateDirectory(Path.Combine(launcher, "TGeo.Release.1.0"));
 			Directory.CreateDirectory(Path.Combine(launcher, "TGeo.Release.2.0"));
 			string ran = Script(Path.Combine(launcher, "TXLauncher.exe"));
+			string program = Path.Combine(root, "TExpress");
+			File.Copy("/bin/sleep", program);
+			using (System.Diagnostics.Process running = System.Diagnostics.Process.Start(program, "60"))
+			{
+				try
+				{
+					Dialogs.Play(tools.ReInstall, Dialogs.OnForm("MessageBoxForm", f => Dialogs.Click(f.Controls.OfType<System.Windows.Forms.Button>().First(b => b.DialogResult == System.Windows.Forms.DialogResult.Cancel))));
+				}
+				finally { if (!running.HasExited) running.Kill(); }
+			}
+			Assert.AreEqual("Отменено пользователем.", messages.Last());
+			Assert.IsTrue(Directory.Exists(Path.Combine(root, "data", "apps", "2.0")));
 			string cwd = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = root;
 			try { tools.ReInstall(); }
@@ -234,6 +249,15 @@ namespace Tests
 			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
 			Assert.IsTrue(File.Exists(profile), string.Join("\n", messages));
 			Assert.IsTrue(File.Exists(editor));
+
+			File.WriteAllText(zip, "not a zip");
+			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
+			Assert.AreEqual("Восстановление не выполнено.", messages.Last());
+			File.Delete(zip);
+			using (ZipArchive za = ZipFile.Open(zip, ZipArchiveMode.Create))
+				za.CreateEntry("../outside.txt").Open().Dispose();
+			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
+			Assert.IsFalse(File.Exists(Path.Combine(Path.GetDirectoryName(express), "outside.txt")));
 		}
 
 		[Test]
@@ -320,6 +344,18 @@ namespace Tests
 		}
 
 		[Test]
+		public void LogHoldsEachInnerExceptionOnceAndCloses()
+		{
+			Logger log = new Logger(Path.Combine(root, "log"), "Test_", true);
+			log.AddToLog(LogLevel.Error, new Exception("a", new Exception("b", new Exception("c", new Exception("d")))));
+			log.Dispose();
+			Assert.IsNull(Logger.Current);
+			string text = File.ReadAllText(log.LogFile);
+			Assert.AreEqual(4, text.Split(new[] { "=== Exception begin ===" }, StringSplitOptions.None).Length - 1, text);
+			StringAssert.Contains("завершен", text);
+		}
+
+		[Test]
 		public void EditorDataRoundTrip()
 		{
 			var dir = Path.Combine(root, Path.GetRandomFileName());
@@ -328,6 +364,9 @@ namespace Tests
 			var back = tools.GetEditorData(dir, "editor.json");
 			Assert.AreEqual("1", back["A"]);
 			CollectionAssert.AreEqual(new[] { "a", "b" }, (List<string>)back["ACL$x"]);
+
+			File.WriteAllText(Path.Combine(dir, "editor.json"), ForeignTypeJson);
+			Assert.IsFalse(tools.GetEditorData(dir, "editor.json").Values.OfType<List<int>>().Any(), "only editor data types");
 		}
 
 		[Test]
