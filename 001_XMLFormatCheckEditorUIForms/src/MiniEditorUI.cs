@@ -1051,8 +1051,8 @@ namespace XMLFormatCheck.Editor.UI.Forms
                         xnSectionOfRow.Attributes["SetNumber"].Value = (1 + iNumber).ToString();
                     }
                     dt.RowChanging += new DataRowChangeEventHandler(dt_RowChanging);
-                    // The focused row's Section is cloned with its current values, given the new
-                    // number and inserted right after the original in the document.
+                    // The focused row's Section is cloned with its current values but without its
+                    // IDs, given the new number and inserted right after the original in the document.
                     XmlNode xnSection = xn.SelectSingleNode(string.Format("Section[@SetNumber='{0}']", dt.Rows[iRow]["gcSetNumber"]));
                     XmlNode xnNewSection = xnSection.Clone();
                     Utils.ClearIDs(xnNewSection);

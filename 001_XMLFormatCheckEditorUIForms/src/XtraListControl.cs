@@ -238,7 +238,8 @@ namespace XMLFormatCheck.Editor.UI.Forms
 
             // The field holds an Item child that refers by id to a row of the list named in the
             // definition's ListName. The text shown is that row's value under the other list's
-            // KeyCode field, or an empty string when the referenced row no longer exists.
+            // KeyCode field, or an empty string when the referenced row no longer exists or has no
+            // such field.
             if (xnField.LocalName == "ParamSelectList")
             {
                 s = "";
@@ -439,7 +440,8 @@ namespace XMLFormatCheck.Editor.UI.Forms
 
         /// <summary>
         /// Deletes the focused row from the XML document, the table and dEditorData, then saves.
-        /// When the deleted row was the control's chosen row, the displayed value is cleared.
+        /// When the deleted row was the control's chosen row, its reference and the displayed value
+        /// are cleared.
         /// </summary>
         private void sbRemove_Click(object sender, EventArgs e)
         {
