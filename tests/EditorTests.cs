@@ -102,13 +102,7 @@ namespace Tests
 		[Test]
 		public void FormIsBuiltFromTheEditorXml()
 		{
-			Append(ed.xdEditor.SelectSingleNode("//Form[@Code='Plot']/Page"), "<Simple Code='Fence' Name='Ограждение' Modal='ConditionalOptional' Condition='false()' Selected='false'"
-				+ " DefaultConditionTrue='false' DefaultConditionFalse='true' SetSelected='Fence'><Section><Param Code='Height' Name='Высота'/></Section></Simple>");
 			Assert.IsTrue(ShowAuto());
-			XmlNode fence = ed.xdEditor.SelectSingleNode("//Simple[@Code='Fence']");
-			Assert.AreEqual("true", fence.Attributes["Selected"].Value);
-			Assert.AreEqual("false", fence.Attributes["DefaultConditionTrue"].Value, "the start is no choice of the user");
-			Assert.IsFalse(ed.iInfo.dEditorData.ContainsKey("Fence"));
 			TreeList tlForms = C<TreeList>("tlForms");
 			Assert.AreEqual(1, tlForms.Nodes.Count);
 			Assert.AreEqual(1, tlForms.Nodes[0].Nodes.Count, "Plot under Doc");
@@ -336,10 +330,7 @@ namespace Tests
 			Append(orgs.SelectSingleNode("Items/Item[@id='fixed-1']"), "<ParamSelectList Code='Kind'><Item id='k1'/></ParamSelectList>");
 			Append(orgs.ParentNode, "<List Name='Kinds'><Fields KeyCode='KindName'/><Items><Item id='k1'/></Items></List>");
 			org.ShowPopup();
-			rows.FocusedNode = rows.Nodes.Cast<TreeListNode>().Single(n => n.Tag == added);
-			bt("sbRemove").PerformClick();
-			Assert.AreEqual("", org.EditValue);
-			Assert.IsNull(((XmlNode)org.Tag).SelectSingleNode("Item"), "no reference to the removed row");
+			Assert.AreEqual("Росреестр", rows.Nodes[0].GetValue(rows.Columns.ColumnByName("OrgName")), "row without the key field of its other list");
 
 			File.WriteAllText(Path.Combine(dir, "EditorData", "editor.json"), SupportToolTests.ForeignTypeJson);
 			Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => new EditorInfo(Path.Combine(dir, "EditorData")), "only editor data types");

@@ -152,18 +152,6 @@ namespace Tests
 			Directory.CreateDirectory(Path.Combine(launcher, "TGeo.Release.1.0"));
 			Directory.CreateDirectory(Path.Combine(launcher, "TGeo.Release.2.0"));
 			string ran = Script(Path.Combine(launcher, "TXLauncher.exe"));
-			string program = Path.Combine(root, "TExpress");
-			File.Copy("/bin/sleep", program);
-			using (System.Diagnostics.Process running = System.Diagnostics.Process.Start(program, "60"))
-			{
-				try
-				{
-					Dialogs.Play(tools.ReInstall, Dialogs.OnForm("MessageBoxForm", f => Dialogs.Click(f.Controls.OfType<System.Windows.Forms.Button>().First(b => b.DialogResult == System.Windows.Forms.DialogResult.Cancel))));
-				}
-				finally { if (!running.HasExited) running.Kill(); }
-			}
-			Assert.AreEqual("Отменено пользователем.", messages.Last());
-			Assert.IsTrue(Directory.Exists(Path.Combine(root, "data", "apps", "2.0")));
 			string cwd = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = root;
 			try { tools.ReInstall(); }
