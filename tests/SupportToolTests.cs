@@ -234,17 +234,18 @@ namespace Tests
 			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Save }), Dialogs.ChooseFile(zip));
 			File.Delete(profile);
 			File.Delete(editor);
-			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
+			Action recover = () => Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
+			recover();
 			Assert.IsTrue(File.Exists(profile), string.Join("\n", messages));
 			Assert.IsTrue(File.Exists(editor));
 
 			File.WriteAllText(zip, "not a zip");
-			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
+			recover();
 			Assert.AreEqual("Восстановление не выполнено.", messages.Last());
 			File.Delete(zip);
 			using (ZipArchive za = ZipFile.Open(zip, ZipArchiveMode.Create))
 				za.CreateEntry("../outside.txt").Open().Dispose();
-			Dialogs.Play(() => Call("SaveRecoverData", new SaveRecovery { User = user, Result = SaveRecoveryResult.Recovery }), Dialogs.ChooseFile(zip));
+			recover();
 			Assert.IsFalse(File.Exists(Path.Combine(Path.GetDirectoryName(express), "outside.txt")));
 		}
 
