@@ -1,5 +1,5 @@
 /*
- * Stand-in for the two advapi32 CryptoAPI calls in 002_PrineLix/src/Clasess/TestImport.cs, which
+ * Stand-in for the two advapi32 CryptoAPI calls in PrineLix/src/Clasess/TestImport.cs, which
  * Linux lacks. Built as libadvapi32.so beside the tests. It hands out a context and, like a licence
  * service that cannot be reached, never confirms the CryptoPro licence.
  */

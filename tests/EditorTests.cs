@@ -32,7 +32,7 @@ namespace Tests
 		public void Open()
 		{
 			dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			string example = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "001_XMLFormatCheckEditorUIForms", "example");
+			string example = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "XMLFormatCheck.Editor.UI.Forms", "example");
 			Directory.CreateDirectory(Path.Combine(dir, "Regulations"));
 			foreach (string f in new[] { "editor.xml", "draft.xslt", "report.mrt", Path.Combine("Regulations", "Regulation.xsd") })
 				File.Copy(Path.Combine(example, f), Path.Combine(dir, f));

@@ -112,7 +112,7 @@ namespace Tests
 		[Test]
 		public void SettingsAreLoadedFromTheSettingsAddressAndListTheServices()
 		{
-			string shipped = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "002_PrineLix", "src", "Settings.json");
+			string shipped = Path.Combine(TestContext.CurrentContext.TestDirectory, "..", "..", "..", "..", "PrineLix", "src", "Settings.json");
 			using (LocalWeb web = new LocalWeb())
 			{
 				web.Add("/upload/PrineLix/Settings.json", 200, File.ReadAllBytes(shipped));
