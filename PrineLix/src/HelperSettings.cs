@@ -26,8 +26,7 @@ namespace PrineLix
 		/// </summary>
 		public List< string > GetCacheFiles()
 		{
-			var result = CacheFiles ?? (CacheFiles = mCacheFiles);
-			return result;
+			return CacheFiles ?? (CacheFiles = mCacheFiles);
 		}
 
 		#endregion [+] CacheFiles.
@@ -45,8 +44,7 @@ namespace PrineLix
 		/// </summary>
 		public List< string > GetCacheFolders()
 		{
-			var result = CacheFolders ?? (CacheFolders = mCacheFolders); 
-			return result;
+			return CacheFolders ?? (CacheFolders = mCacheFolders);
 		}
 
 		#endregion [+] CacheFolders.
@@ -64,8 +62,7 @@ namespace PrineLix
 		/// </summary>
 		public List< string > GetOtherCacheFolders()
 		{
-			var result = OtherCacheFolders ?? ( OtherCacheFolders = mOtherCacheFolders ); 
-			return result;
+			return OtherCacheFolders ?? ( OtherCacheFolders = mOtherCacheFolders );
 		}
 
 		#endregion [+] OtherCacheFolders.
@@ -86,8 +83,7 @@ namespace PrineLix
 		/// </summary>
 		public List<Uri> GetWebLinks()
 		{
-			var result = WebLinks ?? ( WebLinks = mWebLinks );
-			return result;
+			return WebLinks ?? ( WebLinks = mWebLinks );
 		}
 		#endregion [+] WebLinks.
 

@@ -113,17 +113,17 @@ namespace PrineLix
 		{
 			this.Dispatcher.BeginInvoke( new Action(() =>
 			{
-				var labelWindowsInfoText = (Label) this.FindName( _controlName );
+				var label = (Label) this.FindName( _controlName );
 				if ( _reset )
 				{
-					if ( labelWindowsInfoText == null )
+					if ( label == null )
 						return;
-					labelWindowsInfoText.Content = _value;
+					label.Content = _value;
 				}
 				else
 				{
-					if ( labelWindowsInfoText != null )
-						labelWindowsInfoText.Content = labelWindowsInfoText.Content + _value;
+					if ( label != null )
+						label.Content = label.Content + _value;
 				}
 			} ) );
 		}
@@ -277,7 +277,7 @@ namespace PrineLix
 					{
 						// Matches by reference: e.Item must be the same WebItem instance passed in
 						// via TestServices.
-						if ( (object)webItem == (object)e.Item )
+						if ( webItem == e.Item )
 						{
 							webItem.Image = Tools.ToBitmapImage( e.Result ? Properties.Resources.Ok : Properties.Resources.Error , ImageFormat.Png ); 
 							break;

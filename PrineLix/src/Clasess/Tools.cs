@@ -206,16 +206,16 @@ namespace PrineLix.Clasess
 
 			if (Directory.Exists(l_pathTC))
 			{
-				var puti = GetDataProgramm("ObnoNia-Экспресс", true);
+				var l_dataPath = GetDataProgramm("ObnoNia-Экспресс", true);
 
-				if (!Directory.Exists(puti))
-					puti = l_pathTC + @"\ТехноКад-Экспресс";
+				if (!Directory.Exists(l_dataPath))
+					l_dataPath = l_pathTC + @"\ТехноКад-Экспресс";
 				else
 					DeleteFormatCheck(l_pathTC + @"\ТехноКад-Экспресс");
 
-				MessageTextUpdate(@"Каталог данных : " + puti);
+				MessageTextUpdate(@"Каталог данных : " + l_dataPath);
 
-				DeleteFormatCheck(puti);
+				DeleteFormatCheck(l_dataPath);
 			}
 
 			DeleteLinksAndExe();
@@ -298,30 +298,30 @@ namespace PrineLix.Clasess
 		}
 		private void DelProgDir(string _workDir, Version _version, Dictionary<Version, string> _dirs)
 		{
-			foreach (var lease in _dirs)
+			foreach (var l_dir in _dirs)
 			{
-				if (lease.Key == _version)
-					Directory.Move(lease.Value, Path.Combine(_workDir, "~" + Path.GetFileName(lease.Value)));
+				if (l_dir.Key == _version)
+					Directory.Move(l_dir.Value, Path.Combine(_workDir, "~" + Path.GetFileName(l_dir.Value)));
 				else
-					DelRekurs(lease.Value);
+					DelRekurs(l_dir.Value);
 			}
 		}
 		private bool WebDownLoadFile(string _address, bool _start = false)
 		{
-			using (WebClient client2 = new WebClient())
+			using (WebClient client = new WebClient())
 			{
 				try
 				{
-					var newS = new System.Uri(_address);
-					var shortN = Path.GetFileName(_address);
-					var locPath = Path.Combine(MetaData.DownLoadDir, shortN);
+					var l_uri = new System.Uri(_address);
+					var l_fileName = Path.GetFileName(_address);
+					var locPath = Path.Combine(MetaData.DownLoadDir, l_fileName);
 
-					client2.Credentials = CredentialCache.DefaultCredentials;
-					client2.Proxy = WebRequest.GetSystemWebProxy();
-					client2.Proxy.Credentials = CredentialCache.DefaultCredentials;
+					client.Credentials = CredentialCache.DefaultCredentials;
+					client.Proxy = WebRequest.GetSystemWebProxy();
+					client.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
-					client2.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClient2_DownloadProgressChanged);
-					client2.DownloadFile(newS, locPath);
+					client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClient_DownloadProgressChanged);
+					client.DownloadFile(l_uri, locPath);
 
 					MessageTextUpdate("Скачивание завершено: " + locPath);
 
@@ -340,22 +340,22 @@ namespace PrineLix.Clasess
 				return false;
 			}
 		}
-		private void WebClient2_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
+		private void WebClient_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
 		{
 			ProgressValueUpdate(e.ProgressPercentage);
 		}
-		private void DeleteFormatCheck(string _puti)
+		private void DeleteFormatCheck(string _dataPath)
 		{
-			if (!Directory.Exists(_puti))
+			if (!Directory.Exists(_dataPath))
 				return;
 
-			var puti = Directory.GetDirectories(_puti, "*Check*");
+			var l_checkDirs = Directory.GetDirectories(_dataPath, "*Check*");
 
-			if (puti.Length != 0)
+			if (l_checkDirs.Length != 0)
 			{
-				foreach (var patUrl in puti)
+				foreach (var l_checkDir in l_checkDirs)
 				{
-					var directoryInfo = new DirectoryInfo(patUrl);
+					var directoryInfo = new DirectoryInfo(l_checkDir);
 					try
 					{
 						directoryInfo.Delete(true);
@@ -371,7 +371,7 @@ namespace PrineLix.Clasess
 			}
 			else
 			{
-				MessageTextUpdate("Модуль контроля отсутствует " + _puti);
+				MessageTextUpdate("Модуль контроля отсутствует " + _dataPath);
 			}
 		}
 		private void DelRekurs(string _dir)
@@ -445,12 +445,12 @@ namespace PrineLix.Clasess
 		}
 		private void DowloadFileAsyncAndStart(string _address)
 		{
-			string remoteUri = Path.GetFileName(_address);
+			string l_fileName = Path.GetFileName(_address);
 
-			var newS = new System.Uri(_address);
-			var locPath = Path.Combine(MetaData.DownLoadDir, remoteUri);
+			var l_uri = new System.Uri(_address);
+			var locPath = Path.Combine(MetaData.DownLoadDir, l_fileName);
 
-			MessageTextUpdate(string.Format("Скачивание: {0}", newS), MessageLevel.None);
+			MessageTextUpdate(string.Format("Скачивание: {0}", l_uri), MessageLevel.None);
 
 			using (WebClient myWebClient = new WebClient())
 			{
@@ -458,7 +458,7 @@ namespace PrineLix.Clasess
 				myWebClient.Proxy.Credentials = CredentialCache.DefaultCredentials;
 				myWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadFileCallback);
 				myWebClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(myWebClient_DownloadProgressChanged);
-				myWebClient.DownloadFileAsync(newS, locPath, locPath);
+				myWebClient.DownloadFileAsync(l_uri, locPath, locPath);
 			}
 		}
 		void myWebClient_DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
@@ -646,11 +646,11 @@ namespace PrineLix.Clasess
 		{
 			var l_rslt = new List<UserInfo>();
 
-			string puti = GetDataProgramm("ObnoNia-Экспресс", true);
-			string puti_CS = GetDataProgramm("ObnoNia-Экспресс", false);
+			string l_dataPath = GetDataProgramm("ObnoNia-Экспресс", true);
+			string l_defaultDataPath = GetDataProgramm("ObnoNia-Экспресс", false);
 
-			var l_newDir = Directory.Exists(puti) ? Directory.GetDirectories(puti, "*.rosreestr.ru").ToList() : new List<string>();
-			var l_oldDir = Directory.Exists(puti_CS) ? Directory.GetDirectories(puti_CS, "*.rosreestr.ru") : new string[0];
+			var l_newDir = Directory.Exists(l_dataPath) ? Directory.GetDirectories(l_dataPath, "*.rosreestr.ru").ToList() : new List<string>();
+			var l_oldDir = Directory.Exists(l_defaultDataPath) ? Directory.GetDirectories(l_defaultDataPath, "*.rosreestr.ru") : new string[0];
 			foreach (var l_uDir in l_oldDir)
 				if (!l_newDir.Any(a => a.EndsWith(Path.GetFileName(l_uDir)))) l_newDir.Add(l_uDir);
 
@@ -669,8 +669,8 @@ namespace PrineLix.Clasess
 				{
 					Id = l_userId,
 					UserPath = item,
-					EditorDataPath = Path.Combine(puti, "EditorData", l_userId),
-					DataPath = puti,
+					EditorDataPath = Path.Combine(l_dataPath, "EditorData", l_userId),
+					DataPath = l_dataPath,
 					Name = "Сертификат отсутствует"
 				};
 
@@ -745,11 +745,11 @@ namespace PrineLix.Clasess
 		}
 		public void ClearCache()
 		{
-			string puti = GetDataProgramm("ObnoNia-Экспресс", false);
-			string puti_CS = GetDataProgramm("ObnoNia-Экспресс", true);
+			string l_defaultDataPath = GetDataProgramm("ObnoNia-Экспресс", false);
+			string l_dataPath = GetDataProgramm("ObnoNia-Экспресс", true);
 
-			DeleteCacheFiles(puti);
-			DeleteCacheFiles(puti_CS);
+			DeleteCacheFiles(l_defaultDataPath);
+			DeleteCacheFiles(l_dataPath);
 
 			MessageTextUpdate("Перемещение в корзину завершено!");
 		}
@@ -773,38 +773,38 @@ namespace PrineLix.Clasess
 					});
 				}
 
-				foreach (var l_foldler in MetaData.Settings.GetCacheFolders())
+				foreach (var l_folder in MetaData.Settings.GetCacheFolders())
 				{
-					var l_dirInfo = directoryInfo.GetDirectories(l_foldler, SearchOption.TopDirectoryOnly);
+					var l_dirInfo = directoryInfo.GetDirectories(l_folder, SearchOption.TopDirectoryOnly);
 					l_dirInfo.ToList().ForEach(d =>
 					{
 						DeleteDirectory(d.FullName);
 					});
 				}
-				foreach (var item0 in MetaData.Settings.GetOtherCacheFolders())
+				foreach (var l_otherFolder in MetaData.Settings.GetOtherCacheFolders())
 				{
-					string l_path0 = item0;
+					string l_otherPath = l_otherFolder;
 
-					if (item0.Contains('%'))
+					if (l_otherFolder.Contains('%'))
 					{
-						var l_splitVar = item0.Split('%');
+						var l_splitVar = l_otherFolder.Split('%');
 						if (l_splitVar.Length == 2)
 						{
 							switch (l_splitVar[0].ToLower())
 							{
 								case "localappdata":
-									l_path0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), l_splitVar[1].TrimStart('/', '\\'));
+									l_otherPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), l_splitVar[1].TrimStart('/', '\\'));
 									break;
 								case "appdata":
-									l_path0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), l_splitVar[1].TrimStart('/', '\\'));
+									l_otherPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), l_splitVar[1].TrimStart('/', '\\'));
 									break;
 							}
 						}
 					}
 
-					DirectoryInfo l_dir0 = new DirectoryInfo(l_path0);
-					if (l_dir0.Exists)
-						DeleteDirectory(l_dir0.FullName);
+					DirectoryInfo l_otherDir = new DirectoryInfo(l_otherPath);
+					if (l_otherDir.Exists)
+						DeleteDirectory(l_otherDir.FullName);
 				}
 			}
 		}
@@ -840,11 +840,11 @@ namespace PrineLix.Clasess
 				return;
 			}
 
-			string puti = GetDataProgramm("ObnoNia-Экспресс", false);
-			string puti_CS = GetDataProgramm("ObnoNia-Экспресс", true);
+			string l_defaultDataPath = GetDataProgramm("ObnoNia-Экспресс", false);
+			string l_dataPath = GetDataProgramm("ObnoNia-Экспресс", true);
 
-			DeleteTempData(puti);
-			DeleteTempData(puti_CS);
+			DeleteTempData(l_defaultDataPath);
+			DeleteTempData(l_dataPath);
 
 			MessageTextUpdate("Перемещение в корзину завершено!");
 		}
@@ -921,12 +921,12 @@ namespace PrineLix.Clasess
 
 			for (int l_i = 0; l_i < _testServices.WebItems.Count; l_i++)
 			{
-				WebItem l_items = _testServices.WebItems[l_i];
+				WebItem l_item = _testServices.WebItems[l_i];
 
-				MessageTextUpdate("Проверка " + l_items.Name);
+				MessageTextUpdate("Проверка " + l_item.Name);
 				MessageTextUpdate("Ожидание ответа");
 
-				System.Net.HttpWebRequest l_httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(l_items.Name);
+				System.Net.HttpWebRequest l_httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(l_item.Name);
 				try
 				{
 					l_httpWebRequest.ClientCertificates.Add(_testServices.User.Certificate);
@@ -935,17 +935,17 @@ namespace PrineLix.Clasess
 
 					System.Net.HttpWebResponse l_httpWebResponse = (System.Net.HttpWebResponse)l_httpWebRequest.GetResponse();
 
-					result &= TestServiceUpdate(l_httpWebResponse.StatusDescription, l_httpWebResponse.StatusCode == System.Net.HttpStatusCode.OK, l_items);
+					result &= TestServiceUpdate(l_httpWebResponse.StatusDescription, l_httpWebResponse.StatusCode == System.Net.HttpStatusCode.OK, l_item);
 					l_httpWebResponse.Close();
 				}
 				catch (Exception e)
 				{
 					if (e is System.Net.WebException && (e as System.Net.WebException).Response is System.Net.HttpWebResponse && ((e as System.Net.WebException).Response as System.Net.HttpWebResponse).StatusCode == System.Net.HttpStatusCode.Forbidden)
-						result &= TestServiceUpdate("Ресурс доступен. Должно работать", true, l_items);
+						result &= TestServiceUpdate("Ресурс доступен. Должно работать", true, l_item);
 					else
 					{
 						result = false;
-						TestServiceUpdate(e, l_items);
+						TestServiceUpdate(e, l_item);
 					}
 				}
 
@@ -1005,7 +1005,7 @@ namespace PrineLix.Clasess
 				using (HttpWebResponse l_httpWebResponse = (System.Net.HttpWebResponse)l_httpWebRequest.GetResponse())
 				{
 					if (l_httpWebResponse.StatusCode == HttpStatusCode.OK)
-						l_res = DateTime.Compare(l_dateStamp, (DateTime)l_httpWebResponse.LastModified) != 0;
+						l_res = DateTime.Compare(l_dateStamp, l_httpWebResponse.LastModified) != 0;
 
 					Logger.Current?.AddToLog(LogLevel.Trace, string.Format("Дата локально {0} - на сайте {1}", l_dateStamp, l_httpWebResponse.LastModified));
 				}
@@ -1033,13 +1033,13 @@ namespace PrineLix.Clasess
 
 			try
 			{
-				FileVersionInfo l_temp = FileVersionInfo.GetVersionInfo(l_file);
+				FileVersionInfo l_versionInfo = FileVersionInfo.GetVersionInfo(l_file);
 
-				if (l_temp.FileVersion == null)
+				if (l_versionInfo.FileVersion == null)
 					return;
 
-				Version l_type2Version = (Assembly.GetExecutingAssembly()).GetName().Version;
-				if (l_type2Version < new Version(l_temp?.FileVersion))
+				Version l_currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
+				if (l_currentVersion < new Version(l_versionInfo?.FileVersion))
 				{
 					if (MessageBoxCouldNotGetFile("Доступна новая версия. Сохранить?", "Проверка обновлений"))
 					{
@@ -1258,7 +1258,6 @@ namespace PrineLix.Clasess
 
 												MessageTextUpdate(string.Format("Дата установки: {0:D}", l_installDate));
 
-												// End Install_PO
 												return l_displayVersion;
 											}
 										}
@@ -1269,7 +1268,6 @@ namespace PrineLix.Clasess
 					}
 
 					MessageTextUpdate(_displayName + " не установлено", MessageLevel.Error);
-					// End Install_PO
 					return string.Empty;
 				}
 			}
@@ -1451,17 +1449,17 @@ namespace PrineLix.Clasess
 		}
 		private bool DownloadAndStart(string _fileName)
 		{
-			bool l_repiate = false;
+			bool l_repeat = false;
 			FileInfo l_file;
 			while (true)
 			{
-				if (l_repiate)
+				if (l_repeat)
 					if (!MessageBoxCouldNotGetFile("Не удалось получить файл " + _fileName + ". Повторить?", "Внимание")) return false;
 
 				if (!File.Exists(Path.Combine(MetaData.DownLoadDir, _fileName)))
 					WebDownLoadFile(Path.Combine(MetaData.Settings.CommonUri, _fileName));
 
-				l_repiate = true;
+				l_repeat = true;
 
 				l_file = new FileInfo(Path.Combine(MetaData.DownLoadDir, _fileName));
 				if (l_file.Exists && l_file.Length > 0)
@@ -1478,20 +1476,20 @@ namespace PrineLix.Clasess
 			ProcessStart(l_file.FullName);
 			return true;
 		}
-		private bool DNTypes_ON(RegistryKey localMachine32, string Name, string param, string ch)
+		private bool DNTypes_ON(RegistryKey localMachine32, string _name, string _param, string _value)
 		{
 			using (RegistryKey OIDSubKey = localMachine32.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography\OID\EncodingType 0\CryptDllFindOIDInfo"))
 			{
 				foreach (var OID in OIDSubKey.GetSubKeyNames())
 				{
-					using (RegistryKey OIDRestOne = OIDSubKey.OpenSubKey(OID))
+					using (RegistryKey l_oidKey = OIDSubKey.OpenSubKey(OID))
 					{
-						var value2vb6 = Convert.ToString(OIDRestOne.GetValue("Name", " "));
-						var value4 = Convert.ToString(OIDRestOne.GetValue(param, null));
+						var l_name = Convert.ToString(l_oidKey.GetValue("Name", " "));
+						var l_value = Convert.ToString(l_oidKey.GetValue(_param, null));
 
-						if (value2vb6 == Name)
+						if (l_name == _name)
 						{
-							if (value4 == ch)
+							if (l_value == _value)
 								return true;
 						}
 					}

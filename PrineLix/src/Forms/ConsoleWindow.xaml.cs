@@ -12,7 +12,7 @@ namespace PrineLix.Forms
     /// </summary>
     public partial class ConsoleWindow : Window
     {
-        Thread mainWindowThread = null;
+        Thread workerThread = null;
         PrineLix.Clasess.ToolName mToolName;
 
         public ConsoleWindow(Window _owner)
@@ -64,12 +64,12 @@ namespace PrineLix.Forms
         {
             mToolName = _toolName;
 
-            mainWindowThread = new Thread(StartProc);
+            workerThread = new Thread(StartProc);
             // The worker is STA and a background thread, so it does not keep the process alive
             // after the windows close.
-            mainWindowThread.SetApartmentState(ApartmentState.STA);
-            mainWindowThread.IsBackground = true;
-            mainWindowThread.Start(_value);
+            workerThread.SetApartmentState(ApartmentState.STA);
+            workerThread.IsBackground = true;
+            workerThread.Start(_value);
         }
         /// <summary>
         /// Worker thread entry point. The value must match the tool: UserInfo for ClearSettings,
@@ -156,7 +156,7 @@ namespace PrineLix.Forms
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Closing the window aborts a run that is still in progress.
-            mainWindowThread?.Abort();
+            workerThread?.Abort();
         }
     }
 }

@@ -149,16 +149,16 @@ namespace PrineLix.Forms
 
             foreach (var item in editorData)
             {
-                var cls_key = item.Key.Split('$');
-                if (cls_key.Length > 1)
+                var keyParts = item.Key.Split('$');
+                if (keyParts.Length > 1)
                 {
                     var itemList = new ItemList()
                     {
-                        Name = cls_key[1],
+                        Name = keyParts[1],
                         Key = item.Key,
                         Items = new ObservableCollection<ItemList>()
                     };
-                    if (cls_key[0] == "D")
+                    if (keyParts[0] == "D")
                     {
                         var dictItems = item.Value as Dictionary<string, Dictionary<string, string>>;
                         if (dictItems != null)
@@ -215,17 +215,17 @@ namespace PrineLix.Forms
                             }
                         }
                     }
-                    else if (cls_key[0] == "ACL")
+                    else if (keyParts[0] == "ACL")
                     {
-                        var dictItems = item.Value as List<string>;
-                        if (dictItems != null)
+                        var listItems = item.Value as List<string>;
+                        if (listItems != null)
                         {
-                            foreach (var dictItem in dictItems)
+                            foreach (var listItem in listItems)
                             {
                                 var itemItems = new ItemList()
                                 {
-                                    Value = dictItem,
-                                    Name = dictItem,
+                                    Value = listItem,
+                                    Name = listItem,
                                     Key = item.Key
                                 };
                                 itemList.Items.Add(itemItems);
@@ -321,24 +321,24 @@ namespace PrineLix.Forms
         {
             // Removes the selected values from the loaded data first and writes the file only when
             // every removal succeeded.
-            var sel_items = listTopics.SelectedItems;
+            var selectedItems = listTopics.SelectedItems;
             var result = true;
-            foreach (ItemList item in sel_items)
+            foreach (ItemList item in selectedItems)
             {
-                var ed_item0 = editorData[item.Key] as List<string>;
-                if (ed_item0 != null)
+                var listValues = editorData[item.Key] as List<string>;
+                if (listValues != null)
                 {
-                    result &= ed_item0.Remove((string)item.Value);
+                    result &= listValues.Remove((string)item.Value);
                 }
                 else
                 {
-                    var ed_item1 = editorData[item.Key] as Dictionary<string, Dictionary<string, string>>;
-                    if (ed_item1 != null)
+                    var dictValues = editorData[item.Key] as Dictionary<string, Dictionary<string, string>>;
+                    if (dictValues != null)
                     {
                         // The pattern match takes the dictionary key out of the stored
                         // KeyValuePair.
-                        if (item.Value is KeyValuePair<string, Dictionary<string, string>> obj)
-                            result &= ed_item1.Remove(obj.Key);
+                        if (item.Value is KeyValuePair<string, Dictionary<string, string>> pair)
+                            result &= dictValues.Remove(pair.Key);
                         else
                             result = false;
                     }
@@ -349,9 +349,9 @@ namespace PrineLix.Forms
                 tools.SaveEditorData(editorDataPath, editorData);
                 // SelectedItems shrinks when an item leaves the bound collection, so i is stepped
                 // back to read the same index again.
-                for (int i = 0; i < sel_items.Count; i++)
+                for (int i = 0; i < selectedItems.Count; i++)
                 {
-                    var item = sel_items[i] as ItemList;
+                    var item = selectedItems[i] as ItemList;
                     if (item != null)
                     {
                         (lbItems.SelectedItem as ItemList).Items.Remove(item);
