@@ -2274,9 +2274,9 @@ namespace XMLFormatCheck.Editor.UI.Forms
                                 xnChild.InnerText = s;
                                 break;
                             case "ParamSelect":
-                                foreach (XmlNode xn2 in xnChild.SelectNodes("Param"))
+                                foreach (XmlNode xnParam in xnChild.SelectNodes("Param"))
                                 {
-                                    xn2.Attributes["Selected"].Value = parentEditor.GetAttr(xn2, "Name") == s ? "true" : "false";
+                                    xnParam.Attributes["Selected"].Value = parentEditor.GetAttr(xnParam, "Name") == s ? "true" : "false";
                                 }
                                 break;
                             case "ParamList":
@@ -2284,14 +2284,14 @@ namespace XMLFormatCheck.Editor.UI.Forms
                                 // separator ";" yields Param children A and B.
                                 string sSeparator = parentEditor.GetAttr(xnChild, "Separator");
                                 xnChild.InnerXml = "";                                
-                                foreach (string sp in s.Split(new string[] { sSeparator }, StringSplitOptions.None))
+                                foreach (string sPart in s.Split(new string[] { sSeparator }, StringSplitOptions.None))
                                 {
-                                    string dup = sp.Trim();
-                                    if (!string.IsNullOrEmpty(dup))
+                                    string sValue = sPart.Trim();
+                                    if (!string.IsNullOrEmpty(sValue))
                                     {
-                                        XmlNode xnC = parentEditor.xdEditor.CreateElement("Param");
-                                        xnC.InnerText = dup;
-                                        xnChild.AppendChild(xnC);
+                                        XmlNode xnParam = parentEditor.xdEditor.CreateElement("Param");
+                                        xnParam.InnerText = sValue;
+                                        xnChild.AppendChild(xnParam);
                                     }                                    
                                 }
                                 break;
@@ -2306,13 +2306,13 @@ namespace XMLFormatCheck.Editor.UI.Forms
                     // higher number: deleting row 1 of 1, 2, 3 turns 2 into 1 and 3 into 2.
                     xnSection = xn.SelectSingleNode(string.Format("Section[@SetNumber='{0}']", e.Row["gcSetNumber"]));
                     dt.RowChanging -= new DataRowChangeEventHandler(dt_RowChanging);
-                    int ii = dt.Rows.IndexOf(e.Row);
-                    for (int i = ii + 1; i < dt.Rows.Count; i++)
+                    int iDeletedRow = dt.Rows.IndexOf(e.Row);
+                    for (int i = iDeletedRow + 1; i < dt.Rows.Count; i++)
                     {
-                        int ic = int.Parse(dt.Rows[i]["gcSetNumber"].ToString());                        
-                        XmlNode xmlgroup = xnSection.ParentNode.SelectSingleNode(string.Format("Section[@SetNumber='{0}']", ic));
-                        dt.Rows[i]["gcSetNumber"] = ic - 1;
-                        xmlgroup.Attributes["SetNumber"].Value = (ic - 1).ToString();
+                        int iSetNumber = int.Parse(dt.Rows[i]["gcSetNumber"].ToString());                        
+                        XmlNode xnNextSection = xnSection.ParentNode.SelectSingleNode(string.Format("Section[@SetNumber='{0}']", iSetNumber));
+                        dt.Rows[i]["gcSetNumber"] = iSetNumber - 1;
+                        xnNextSection.Attributes["SetNumber"].Value = (iSetNumber - 1).ToString();
                     }
                     xnSection.ParentNode.RemoveChild(xnSection);
                     dt.RowChanging += new DataRowChangeEventHandler(dt_RowChanging);
@@ -2770,15 +2770,15 @@ namespace XMLFormatCheck.Editor.UI.Forms
 					break;
 				}
 			}
-			string[] ss = cParam.Text.Split(new string[] { sSeparator }, StringSplitOptions.None);
-			foreach (string sp in ss)
+			string[] sParts = cParam.Text.Split(new string[] { sSeparator }, StringSplitOptions.None);
+			foreach (string sPart in sParts)
 			{
-				string dup = sp.Trim();
-				if (!string.IsNullOrEmpty(dup))
+				string sValue = sPart.Trim();
+				if (!string.IsNullOrEmpty(sValue))
 				{
-					XmlNode xnc = parentEditor.xdEditor.CreateElement("Param");
-					xnc.InnerText = dup;
-					xn.AppendChild(xnc);
+					XmlNode xnParam = parentEditor.xdEditor.CreateElement("Param");
+					xnParam.InnerText = sValue;
+					xn.AppendChild(xnParam);
 				}
 			}
 			cParam.ToolTip = cParam.Text;
@@ -4199,7 +4199,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
         /// </summary>
         private void tlForms_NodeCellStyle(object sender, GetCustomNodeCellStyleEventArgs e)
         {
-            XmlNode xn = ((NodeEventArgs)e).Node.Tag as XmlNode;
+            XmlNode xn = e.Node.Tag as XmlNode;
             if (xn != null && xn.Name == "Form" && Utils.IsFormInTemplate(parentEditor, xn))
             {
                 e.Appearance.Font = fTreeBold;

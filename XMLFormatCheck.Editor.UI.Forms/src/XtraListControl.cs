@@ -246,14 +246,14 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 string sListName = parentForms.parentEditor.GetAttr(xnField, "ListName");
                 string sListItemID = parentForms.parentEditor.GetAttr(xn.SelectSingleNode("Item[@id]"), "id");
 
-                XmlNode xnList2 = parentForms.parentEditor.xdEditor.SelectSingleNode(
+                XmlNode xnListItem = parentForms.parentEditor.xdEditor.SelectSingleNode(
                     "//MiniEditor/Lists/List[@Name='" + sListName + "']/Items/Item[@id='" + sListItemID + "']");
 
                 string sKeyCode = parentForms.parentEditor.GetAttr(parentForms.parentEditor.xdEditor.SelectSingleNode("//MiniEditor/Lists/List[@Name='" + sListName + "']/Fields"), "KeyCode");
 
-                if (xnList2 != null)
+                if (xnListItem != null)
                 {
-                    s = xnList2.SelectSingleNode("*[@Code='" + sKeyCode + "']")?.InnerText ?? "";
+                    s = xnListItem.SelectSingleNode("*[@Code='" + sKeyCode + "']")?.InnerText ?? "";
                 }
             }
 
@@ -586,8 +586,8 @@ namespace XMLFormatCheck.Editor.UI.Forms
                     // Display text comes from the template field, which still sits inside the
                     // cloned List, so its definition resolves and its content now equals what was
                     // stored.
-                    string s1 = GetDisplayText(xnItemField);
-                    tnFocused.SetValue(treeList1.Columns.ColumnByName(sCode), s1);
+                    string sDisplayText = GetDisplayText(xnItemField);
+                    tnFocused.SetValue(treeList1.Columns.ColumnByName(sCode), sDisplayText);
 
                     dItem.Add(sCode, xnItemField.InnerXml);
                 }
@@ -684,9 +684,9 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 sbSelect.Enabled = false;
                 return;
             }
-            XmlNode n = node.Tag as XmlNode;
+            XmlNode xnItem = node.Tag as XmlNode;
 
-            if (n == null)
+            if (xnItem == null)
             {
                 sbRemove.Enabled = false;
                 sbEdit.Enabled = false;
@@ -697,23 +697,23 @@ namespace XMLFormatCheck.Editor.UI.Forms
             sbSelect.Enabled = true;
 
             int i = 0;
-            if (n != null)
+            if (xnItem != null)
             {
                 // Item to Items to List: the row's list name, passed with the row id to the usage
                 // count.
-                string local_Parent_Name = parentForms.parentEditor.GetAttr(n.ParentNode.ParentNode, "Name");
-                string local_id = parentForms.parentEditor.GetAttr(n, "id");
-                i = parentForms.parentEditor.GetListItemUsageCount(local_Parent_Name, local_id);
+                string sListName = parentForms.parentEditor.GetAttr(xnItem.ParentNode.ParentNode, "Name");
+                string sItemID = parentForms.parentEditor.GetAttr(xnItem, "id");
+                i = parentForms.parentEditor.GetListItemUsageCount(sListName, sItemID);
                 // The control's own selection is not counted. Example: a row chosen only by this
                 // control counts 1, which drops to 0 and does not block; a row also chosen
                 // elsewhere counts 2, which drops to 1 and blocks.
-                if (local_id == sControlItem)
+                if (sItemID == sControlItem)
                     i--;
             }
 
             // Fixed matches "True" ignoring case, so "true" also marks a template row; a missing
             // attribute means not fixed.
-            bool b1 = String.Compare(parentForms.parentEditor.GetAttr(node.Tag as XmlNode, "Fixed"), "True",true) == 0;
+            bool bFixed = String.Compare(parentForms.parentEditor.GetAttr(node.Tag as XmlNode, "Fixed"), "True",true) == 0;
             
             int j = 0;
             try
@@ -737,7 +737,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 return;
             }
 
-            if (!b1)
+            if (!bFixed)
             {
                 // Ordinary rows: Local 0 or 2 allows both buttons; Local 1 allows only Remove and
                 // explains why Edit is off; any other number disables both.
@@ -763,7 +763,7 @@ namespace XMLFormatCheck.Editor.UI.Forms
                 }
             }
             else
-                if (b1 == b)
+                if (bFixed == b)
                 {
                     // Template rows: Local 0 or 1 blocks both buttons, with tooltips; Local 2
                     // allows only Remove; any other number disables both.
